@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class ExifHelper
+{
+    public static double[] GetGpsCoordinates(string file)
+    {
+        return null;
+    }
+}
