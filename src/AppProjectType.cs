@@ -1,0 +1,10 @@
+/**
+ * The licence type of a project.
+ */
+public enum AppProjectType
+{
+    Basic,
+    Professional,
+    Premium,
+    Unlimited
+}

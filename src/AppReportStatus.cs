@@ -1,0 +1,9 @@
+/**
+ * The state of a daily report.
+ */
+public enum AppReportStatus
+{
+    Open,
+    Rejected,
+    Confirmed
+}

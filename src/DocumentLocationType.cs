@@ -1,0 +1,9 @@
+/**
+ * Where a document is placed.
+ */
+public enum DocumentLocationType
+{
+    None,
+    GeoCoordinates,
+    Model
+}

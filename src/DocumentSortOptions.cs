@@ -1,0 +1,10 @@
+/**
+ * The sort orders of the documents list.
+ */
+public enum DocumentSortOptions
+{
+    NameAsc,
+    NameDesc,
+    DateAsc,
+    DateDesc
+}

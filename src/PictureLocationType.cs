@@ -1,0 +1,9 @@
+/**
+ * Where a photo is placed.
+ */
+public enum PictureLocationType
+{
+    None,
+    GeoCoordinates,
+    Model
+}

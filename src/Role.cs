@@ -1,0 +1,9 @@
+/**
+ * The role of a user in a project.
+ */
+public enum Role
+{
+    OwnerOrSupervision,
+    Contractor,
+    Planner
+}
