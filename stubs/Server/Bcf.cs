@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 using Ionic.Zip;
@@ -30,7 +31,7 @@ public partial class BimService
         var lists = valueLists(bcf);
         for (int i = 0; i < lists.Length; i++)
             if (lists[i].Count == 0)
-                lists[i].AddRange(defaultValues[i].Select(v => new BcfValue { Type = valueTypes[i], Value = v }));
+                lists[i].AddRange(defaultValues[i].Select(v => new BcfValue { ID = $"{valueTypes[i]}-{v}", Type = valueTypes[i], Value = v }));
         return bcf;
     }
 
@@ -120,18 +121,19 @@ public partial class BimService
     private static byte[] xmlBytes(XElement root)
     {
         var stream = new MemoryStream();
-        new XDocument(new XDeclaration("1.0", "utf-8", null), root).Save(stream);
+        using (var writer = XmlWriter.Create(stream, new XmlWriterSettings { Encoding = new UTF8Encoding(false), Indent = true }))
+            new XDocument(root).Save(writer);
         return stream.ToArray();
     }
 
     private static XElement optional(string name, string value) => value == null ? null : new XElement(name, value);
 
-    private static XElement point(string name, double x, double y, double z, float factor)
+    private static XElement point(string name, double x, double y, double z, double factor)
     {
         return new XElement(name, new XElement("X", xmlNumber(-x * factor)), new XElement("Y", xmlNumber(z * factor)), new XElement("Z", xmlNumber(y * factor)));
     }
 
-    private static byte[] writeBcfZip(BCF bcf, AppProject project, float factor)
+    private static byte[] writeBcfZip(BCF bcf, AppProject project, double factor)
     {
         using (var zip = new ZipFile())
         {
@@ -175,7 +177,7 @@ public partial class BimService
         }
     }
 
-    private static XElement writeViewpoint(BcfViewpoint v, string guid, float factor)
+    private static XElement writeViewpoint(BcfViewpoint v, string guid, double factor)
     {
         var camera = new XElement(v.Perspective ? "PerspectiveCamera" : "OrthogonalCamera",
             point("CameraViewPoint", v.CameraViewPoint_X, v.CameraViewPoint_Y, v.CameraViewPoint_Z, factor),
@@ -206,13 +208,24 @@ public partial class BimService
         return value == null ? fallback : XmlConvert.ToDateTime(value, XmlDateTimeSerializationMode.RoundtripKind);
     }
 
-    private static double[] readPoint(XElement element, float factor)
+    /** value / factor, preferring the float or 15-digit value that the export (value * factor) came from. */
+    private static double unscale(double value, double factor)
     {
-        double get(string axis) => double.Parse(text(element, axis) ?? "0", NumberStyles.Float, CultureInfo.InvariantCulture) / factor;
+        double result = value / factor;
+        double g15 = double.Parse(result.ToString("G15", CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
+        foreach (double candidate in new[] { (double)(float)result, g15, result, Math.BitDecrement(result), Math.BitIncrement(result) })
+            if (candidate * factor == value)
+                return candidate;
+        return result;
+    }
+
+    private static double[] readPoint(XElement element, double factor)
+    {
+        double get(string axis) => unscale(double.Parse(text(element, axis) ?? "0", NumberStyles.Float, CultureInfo.InvariantCulture), factor);
         return element == null ? new double[3] : new[] { -get("X"), get("Z"), get("Y") };
     }
 
-    private static BCF readBcfZip(byte[] data, float factor)
+    private static BCF readBcfZip(byte[] data, double factor)
     {
         var bcf = new BCF();
         using (var zip = ZipFile.Read(new MemoryStream(data)))
@@ -273,7 +286,7 @@ public partial class BimService
         return bcf;
     }
 
-    private static BcfViewpoint readViewpoint(XElement root, float factor)
+    private static BcfViewpoint readViewpoint(XElement root, double factor)
     {
         var v = new BcfViewpoint();
         if (root == null)

@@ -1,5 +1,6 @@
 // Stand-in for the BIM web service's PDF writer: flowing text and images on A4 pages (PdfPig, standard 14 fonts).
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using UglyToad.PdfPig.Content;
@@ -40,13 +41,35 @@ public class PdfText
             newPage();
     }
 
-    /** Keeps the characters the standard fonts can write (Latin-1), others become '?'. */
+    /** Keeps the characters the standard font can write; others are spelled with ones it can, or become '?'. */
     private static string clean(string text)
     {
         var sb = new StringBuilder();
         foreach (char c in (text ?? "").Replace('\t', ' ').Replace("\r", ""))
-            sb.Append((c >= 32 && c < 127) || (c >= 160 && c <= 255) ? c : '?');
+        {
+            if (canWrite(c))
+                sb.Append(c);
+            else if (replacements.TryGetValue(c, out string replacement))
+                sb.Append(replacement);
+            else
+            {
+                string plain = new string(c.ToString().Normalize(NormalizationForm.FormD).Where(d => d < 128 && canWrite(d)).ToArray());
+                sb.Append(plain.Length > 0 ? plain : "?");
+            }
+        }
         return sb.ToString();
+    }
+
+    private static readonly Dictionary<char, string> replacements = new Dictionary<char, string>
+    {
+        { '\u00e4', "ae" }, { '\u00f6', "oe" }, { '\u00fc', "ue" }, { '\u00c4', "Ae" }, { '\u00d6', "Oe" }, { '\u00dc', "Ue" },
+        { '\u00df', "ss" }, { '\u00b0', "deg " }, { '\u20ac', "EUR" }, { '\u00b5', "u" }, { '\u00d7', "x" }, { '\u00f7', "/" }
+    };
+
+    /** ASCII only: PdfPig writes the standard 14 fonts in StandardEncoding, which differs from Latin-1 above 127. */
+    private static bool canWrite(char c)
+    {
+        return c >= 32 && c < 127;
     }
 
     private double measure(string text, double size, PdfDocumentBuilder.AddedFont f)
@@ -117,7 +140,7 @@ public class PdfText
             Line("(image not readable)");
             return;
         }
-        double scale = Math.Min(1, Math.Min(width / size[0], maxHeight / size[1]));
+        double scale = Math.Min(width / size[0], maxHeight / size[1]);
         double w = size[0] * scale, h = size[1] * scale;
         space(h + 6);
         y -= h + 6;

@@ -1,6 +1,7 @@
 // Stand-in for the BIM web service: projects, licences, sharing, notices and the project's IFC model and its conversion.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -152,16 +153,17 @@ public partial class BimService
     }
 
     /** The meter factor of the project's converted model (first float of model.bin), 1 without a model. */
-    private float meterFactor(AppProject project)
+    private double meterFactor(AppProject project)
     {
         string file = Path.Combine(modelDir(project), "model.bin");
         if (project.Status != AppProjectStatus.Ready || !File.Exists(file))
-            return 1f;
+            return 1;
         using (var stream = File.OpenRead(file))
         {
             var bytes = new byte[4];
             stream.ReadExactly(bytes, 0, 4);
-            return System.Buffers.Binary.BinaryPrimitives.ReadSingleBigEndian(bytes);
+            float factor = System.Buffers.Binary.BinaryPrimitives.ReadSingleBigEndian(bytes);
+            return double.Parse(factor.ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
         }
     }
 
