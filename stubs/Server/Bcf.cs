@@ -128,9 +128,11 @@ public partial class BimService
 
     private static XElement optional(string name, string value) => value == null ? null : new XElement(name, value);
 
-    private static XElement point(string name, double x, double y, double z, double factor)
+    /** A point or vector of the viewpoint (properties NAME_X, _Y, _Z in the model's space) as BCF world coordinates. */
+    private static XElement point(string name, BcfViewpoint v, string property, double factor)
     {
-        return new XElement(name, new XElement("X", xmlNumber(-x * factor)), new XElement("Y", xmlNumber(z * factor)), new XElement("Z", xmlNumber(y * factor)));
+        double get(char axis) => (double)typeof(BcfViewpoint).GetProperty(property + "_" + axis).GetValue(v) * factor;
+        return new XElement(name, new XElement("X", xmlNumber(-get('X'))), new XElement("Y", xmlNumber(get('Z'))), new XElement("Z", xmlNumber(get('Y'))));
     }
 
     private static byte[] writeBcfZip(BCF bcf, AppProject project, double factor)
@@ -180,9 +182,8 @@ public partial class BimService
     private static XElement writeViewpoint(BcfViewpoint v, string guid, double factor)
     {
         var camera = new XElement(v.Perspective ? "PerspectiveCamera" : "OrthogonalCamera",
-            point("CameraViewPoint", v.CameraViewPoint_X, v.CameraViewPoint_Y, v.CameraViewPoint_Z, factor),
-            point("CameraDirection", v.CameraDirection_X, v.CameraDirection_Y, v.CameraDirection_Z, factor),
-            point("CameraUpVector", v.CameraUpVector_X, v.CameraUpVector_Y, v.CameraUpVector_Z, factor),
+            point("CameraViewPoint", v, "CameraViewPoint", factor), point("CameraDirection", v, "CameraDirection", factor),
+            point("CameraUpVector", v, "CameraUpVector", factor),
             v.Perspective ? new XElement("FieldOfView", xmlNumber(v.Perspective_FieldOfView)) : new XElement("ViewToWorldScale", xmlNumber(v.Orthogonal_ViewToWorldScale)),
             new XElement("AspectRatio", xmlNumber(v.AspectRatio)));
         var root = new XElement("VisualizationInfo", new XAttribute("Guid", guid),
@@ -192,8 +193,7 @@ public partial class BimService
         if (v.ClippingPlane)
         {
             root.Add(new XElement("ClippingPlanes", new XElement("ClippingPlane",
-                point("Location", v.ClippingPlaneLocation_X, v.ClippingPlaneLocation_Y, v.ClippingPlaneLocation_Z, factor),
-                point("Direction", v.ClippingPlaneDirection_X, v.ClippingPlaneDirection_Y, v.ClippingPlaneDirection_Z, factor))));
+                point("Location", v, "ClippingPlaneLocation", factor), point("Direction", v, "ClippingPlaneDirection", factor))));
         }
         return root;
     }
@@ -219,10 +219,15 @@ public partial class BimService
         return result;
     }
 
-    private static double[] readPoint(XElement element, double factor)
+    /** Sets the viewpoint's properties NAME_X, _Y, _Z from a BCF point or vector. */
+    private static void readPoint(XElement element, BcfViewpoint v, string property, double factor)
     {
+        if (element == null)
+            return;
         double get(string axis) => unscale(double.Parse(text(element, axis) ?? "0", NumberStyles.Float, CultureInfo.InvariantCulture), factor);
-        return element == null ? new double[3] : new[] { -get("X"), get("Z"), get("Y") };
+        var values = new[] { -get("X"), get("Z"), get("Y") };
+        for (int i = 0; i < 3; i++)
+            typeof(BcfViewpoint).GetProperty(property + "_" + "XYZ"[i]).SetValue(v, values[i]);
     }
 
     private static BCF readBcfZip(byte[] data, double factor)
@@ -303,12 +308,8 @@ public partial class BimService
         if (camera != null)
         {
             v.Perspective = camera.Name.LocalName == "PerspectiveCamera";
-            var p = readPoint(child(camera, "CameraViewPoint"), factor);
-            var d = readPoint(child(camera, "CameraDirection"), factor);
-            var u = readPoint(child(camera, "CameraUpVector"), factor);
-            v.CameraViewPoint_X = p[0]; v.CameraViewPoint_Y = p[1]; v.CameraViewPoint_Z = p[2];
-            v.CameraDirection_X = d[0]; v.CameraDirection_Y = d[1]; v.CameraDirection_Z = d[2];
-            v.CameraUpVector_X = u[0]; v.CameraUpVector_Y = u[1]; v.CameraUpVector_Z = u[2];
+            foreach (string property in new[] { "CameraViewPoint", "CameraDirection", "CameraUpVector" })
+                readPoint(child(camera, property), v, property, factor);
             double number(string name) => double.Parse(text(camera, name) ?? "0", NumberStyles.Float, CultureInfo.InvariantCulture);
             v.Perspective_FieldOfView = number("FieldOfView");
             v.Orthogonal_ViewToWorldScale = number("ViewToWorldScale");
@@ -318,10 +319,8 @@ public partial class BimService
         if (plane != null)
         {
             v.ClippingPlane = true;
-            var l = readPoint(child(plane, "Location"), factor);
-            var d = readPoint(child(plane, "Direction"), factor);
-            v.ClippingPlaneLocation_X = l[0]; v.ClippingPlaneLocation_Y = l[1]; v.ClippingPlaneLocation_Z = l[2];
-            v.ClippingPlaneDirection_X = d[0]; v.ClippingPlaneDirection_Y = d[1]; v.ClippingPlaneDirection_Z = d[2];
+            readPoint(child(plane, "Location"), v, "ClippingPlaneLocation", factor);
+            readPoint(child(plane, "Direction"), v, "ClippingPlaneDirection", factor);
         }
         return v;
     }

@@ -9,46 +9,25 @@ using System.Text;
 using System.Xml.Serialization;
 
 /**
- * Reads the entities of an IFC file (STEP text) and writes the binary files the app loads. Geometry: one box per
- * rectangle extrusion, placed by its local placement chain. Anything it cannot read throws.
+ * Reads the entities of an IFC file (STEP text) and writes the files the app loads (big-endian binaries, see
+ * PageProject.LoadTree and ModelScript.loadBinary). Geometry: a box per rectangle extrusion, placed by its local
+ * placement chain and baked into the mesh as the app's (-X, Z, Y). Anything it cannot read throws.
  */
 public class IfcConverter
 {
-    private class Ref
-    {
-        public int Id;
-    }
+    private record Ref(int Id);
+    private record EnumValue(string Value);
+    private record Number(string Raw, double Value);
+    private record Typed(string Type, List<object> Args);
+    private record Entity(int Id, string Type, List<object> Args);
 
-    private class EnumValue
-    {
-        public string Value;
-    }
+    private static readonly string[] typeNames = ("Project Site Building BuildingStorey Space Wall WallStandardCase Slab Roof Beam Column Door "
+        + "Window Stair StairFlight Railing Covering Plate Member Footing Pile Ramp RampFlight CurtainWall BuildingElementProxy FurnishingElement "
+        + "Furniture FlowTerminal FlowSegment FlowFitting Chimney ShadingDevice ElementAssembly BuildingElementPart DistributionElement "
+        + "OpeningElement TransportElement VirtualElement GeographicElement CivilElement SanitaryTerminal LightFixture").Split(' ');
 
-    private class Number
-    {
-        public string Raw;
-        public double Value;
-    }
-
-    private class Typed
-    {
-        public string Type;
-        public List<object> Args;
-    }
-
-    private class Entity
-    {
-        public int Id;
-        public string Type;
-        public List<object> Args;
-    }
-
-    private static readonly string[] typeNames = ("IfcProject IfcSite IfcBuilding IfcBuildingStorey IfcSpace IfcWall IfcWallStandardCase IfcSlab "
-        + "IfcRoof IfcBeam IfcColumn IfcDoor IfcWindow IfcStair IfcStairFlight IfcRailing IfcCovering IfcPlate IfcMember IfcFooting IfcPile "
-        + "IfcRamp IfcRampFlight IfcCurtainWall IfcBuildingElementProxy IfcFurnishingElement IfcFurniture IfcFlowTerminal IfcFlowSegment "
-        + "IfcFlowFitting IfcChimney IfcShadingDevice IfcElementAssembly IfcBuildingElementPart IfcDistributionElement IfcOpeningElement "
-        + "IfcTransportElement IfcVirtualElement IfcGeographicElement IfcCivilElement IfcSanitaryTerminal IfcLightFixture").Split(' ');
-
+    private string text;
+    private int pos;
     private Dictionary<int, Entity> entities = new Dictionary<int, Entity>();
     private Dictionary<int, List<int>> children = new Dictionary<int, List<int>>();
     private List<int> products = new List<int>();
@@ -59,222 +38,182 @@ public class IfcConverter
      */
     public static float Convert(string ifcFile, string outDir)
     {
-        var converter = new IfcConverter();
-        converter.parse(File.ReadAllText(ifcFile, Encoding.UTF8));
+        var converter = new IfcConverter { text = File.ReadAllText(ifcFile, Encoding.UTF8) };
+        converter.parse();
         return converter.write(outDir);
     }
 
-    private void parse(string text)
+    // STEP text (ISO 10303-21): #N=TYPE(args); with strings, .ENUMS., $, *, #refs, numbers, TYPED(values) and lists.
+
+    private void parse()
     {
         if (!text.TrimStart().StartsWith("ISO-10303-21;"))
             throw new InvalidDataException("not a STEP file");
         int header = text.IndexOf("ENDSEC;", StringComparison.Ordinal);
-        int data = header < 0 ? -1 : text.IndexOf("DATA;", header, StringComparison.Ordinal);
-        if (data < 0)
+        pos = header < 0 ? -1 : text.IndexOf("DATA;", header, StringComparison.Ordinal);
+        if (pos < 0)
             throw new InvalidDataException("no DATA section");
-        int pos = data + 5;
-        while (true)
+        pos += 5;
+        while (!at("ENDSEC"))
         {
-            skipSpace(text, ref pos);
-            if (pos >= text.Length || string.CompareOrdinal(text, pos, "ENDSEC", 0, 6) == 0)
-                break;
-            if (text[pos] != '#')
-                throw new InvalidDataException("entity expected at " + pos);
-            pos++;
-            int id = int.Parse(readWhile(text, ref pos, char.IsDigit), CultureInfo.InvariantCulture);
-            skipSpace(text, ref pos);
-            expect(text, ref pos, '=');
-            skipSpace(text, ref pos);
-            string type = readWhile(text, ref pos, c => char.IsLetterOrDigit(c) || c == '_').ToUpperInvariant();
-            skipSpace(text, ref pos);
-            var args = parseList(text, ref pos);
-            skipSpace(text, ref pos);
-            expect(text, ref pos, ';');
-            entities[id] = new Entity { Id = id, Type = type, Args = args };
+            expect('#');
+            int id = int.Parse(readWhile(char.IsDigit), CultureInfo.InvariantCulture);
+            expect('=');
+            string type = readWhile(c => char.IsLetterOrDigit(c) || c == '_').ToUpperInvariant();
+            var args = parseList();
+            expect(';');
+            entities[id] = new Entity(id, type, args);
         }
     }
 
-    private static void skipSpace(string text, ref int pos)
+    private void skipSpace()
     {
-        while (pos < text.Length)
+        while (pos < text.Length && (char.IsWhiteSpace(text[pos]) || matches("/*")))
         {
-            if (char.IsWhiteSpace(text[pos]))
-                pos++;
-            else if (text[pos] == '/' && pos + 1 < text.Length && text[pos + 1] == '*')
+            if (text[pos] == '/')
             {
                 int end = text.IndexOf("*/", pos + 2, StringComparison.Ordinal);
                 pos = end < 0 ? text.Length : end + 2;
             }
             else
-                break;
+                pos++;
         }
     }
 
-    private static string readWhile(string text, ref int pos, Func<char, bool> accept)
+    private bool matches(string s) => pos < text.Length && string.CompareOrdinal(text, pos, s, 0, s.Length) == 0;
+
+    private bool at(string s)
     {
+        skipSpace();
+        if (pos >= text.Length)
+            throw new InvalidDataException("unexpected end");
+        return matches(s);
+    }
+
+    private string readWhile(Func<char, bool> accept)
+    {
+        skipSpace();
         int start = pos;
         while (pos < text.Length && accept(text[pos]))
             pos++;
         return text.Substring(start, pos - start);
     }
 
-    private static void expect(string text, ref int pos, char c)
+    private void expect(char c)
     {
-        if (pos >= text.Length || text[pos] != c)
-            throw new InvalidDataException("'" + c + "' expected at " + pos);
+        if (!at(c.ToString()))
+            throw new InvalidDataException($"'{c}' expected at {pos}");
         pos++;
     }
 
-    private static List<object> parseList(string text, ref int pos)
+    private List<object> parseList()
     {
         var list = new List<object>();
-        expect(text, ref pos, '(');
-        skipSpace(text, ref pos);
-        if (pos < text.Length && text[pos] == ')')
+        expect('(');
+        if (at(")"))
         {
             pos++;
             return list;
         }
         while (true)
         {
-            skipSpace(text, ref pos);
-            list.Add(parseValue(text, ref pos));
-            skipSpace(text, ref pos);
-            if (pos < text.Length && text[pos] == ',')
-            {
-                pos++;
-                continue;
-            }
-            expect(text, ref pos, ')');
-            return list;
+            list.Add(parseValue());
+            if (!at(","))
+                break;
+            pos++;
         }
+        expect(')');
+        return list;
     }
 
-    private static object parseValue(string text, ref int pos)
+    private object parseValue()
     {
-        if (pos >= text.Length)
-            throw new InvalidDataException("unexpected end");
-        char c = text[pos];
+        skipSpace();
+        char c = pos < text.Length ? text[pos] : ';';
         if (c == '$' || c == '*')
         {
             pos++;
             return null;
         }
         if (c == '(')
-            return parseList(text, ref pos);
-        if (c == '#')
-        {
-            pos++;
-            return new Ref { Id = int.Parse(readWhile(text, ref pos, char.IsDigit), CultureInfo.InvariantCulture) };
-        }
-        if (c == '.')
-        {
-            pos++;
-            string value = readWhile(text, ref pos, ch => ch != '.');
-            expect(text, ref pos, '.');
-            return new EnumValue { Value = value };
-        }
+            return parseList();
         if (c == '\'')
-            return parseString(text, ref pos);
-        if (c == '"')
+            return parseString();
+        pos++;
+        if (c == '#')
+            return new Ref(int.Parse(readWhile(char.IsDigit), CultureInfo.InvariantCulture));
+        if (c == '.' || c == '"')
         {
+            string value = readWhile(ch => ch != c);
             pos++;
-            string hex = readWhile(text, ref pos, ch => ch != '"');
-            expect(text, ref pos, '"');
-            return hex;
+            return c == '.' ? new EnumValue(value) : value;
         }
+        pos--;
         if (char.IsDigit(c) || c == '-' || c == '+')
         {
-            string raw = readWhile(text, ref pos, ch => char.IsDigit(ch) || "+-.eE".IndexOf(ch) >= 0);
-            return new Number { Raw = raw, Value = double.Parse(raw, NumberStyles.Float, CultureInfo.InvariantCulture) };
+            string raw = readWhile(ch => char.IsDigit(ch) || "+-.eE".IndexOf(ch) >= 0);
+            return new Number(raw, double.Parse(raw, NumberStyles.Float, CultureInfo.InvariantCulture));
         }
         if (char.IsLetter(c))
-        {
-            string type = readWhile(text, ref pos, ch => char.IsLetterOrDigit(ch) || ch == '_').ToUpperInvariant();
-            skipSpace(text, ref pos);
-            return new Typed { Type = type, Args = parseList(text, ref pos) };
-        }
-        throw new InvalidDataException("unexpected '" + c + "' at " + pos);
+            return new Typed(readWhile(ch => char.IsLetterOrDigit(ch) || ch == '_').ToUpperInvariant(), parseList());
+        throw new InvalidDataException($"unexpected '{c}' at {pos}");
     }
 
-    private static string parseString(string text, ref int pos)
+    /** A string in '', with '' for ' and the escapes \X2\hhhh...\X0\, \X\hh and \S\c. */
+    private string parseString()
     {
         var sb = new StringBuilder();
-        pos++;
-        while (true)
+        for (pos++; ; )
         {
             if (pos >= text.Length)
                 throw new InvalidDataException("unterminated string");
-            char c = text[pos++];
-            if (c == '\'')
+            if (matches("''"))
             {
-                if (pos < text.Length && text[pos] == '\'')
-                {
-                    sb.Append('\'');
-                    pos++;
-                    continue;
-                }
+                sb.Append('\'');
+                pos += 2;
+            }
+            else if (text[pos] == '\'')
+            {
+                pos++;
                 return sb.ToString();
             }
-            if (c == '\\' && text.IndexOf("X2\\", pos, StringComparison.Ordinal) == pos)
+            else if (matches("\\X2\\"))
             {
                 int end = text.IndexOf("\\X0\\", pos, StringComparison.Ordinal);
-                string hex = text.Substring(pos + 3, end - pos - 3);
-                for (int i = 0; i + 4 <= hex.Length; i += 4)
-                    sb.Append((char)System.Convert.ToInt32(hex.Substring(i, 4), 16));
+                for (int i = pos + 4; i + 4 <= end; i += 4)
+                    sb.Append((char)System.Convert.ToInt32(text.Substring(i, 4), 16));
                 pos = end + 4;
             }
-            else if (c == '\\' && text.IndexOf("X\\", pos, StringComparison.Ordinal) == pos)
+            else if (matches("\\X\\"))
             {
-                sb.Append((char)System.Convert.ToInt32(text.Substring(pos + 2, 2), 16));
+                sb.Append((char)System.Convert.ToInt32(text.Substring(pos + 3, 2), 16));
+                pos += 5;
+            }
+            else if (matches("\\S\\"))
+            {
+                sb.Append((char)(text[pos + 3] + 128));
                 pos += 4;
             }
-            else if (c == '\\' && text.IndexOf("S\\", pos, StringComparison.Ordinal) == pos)
-            {
-                sb.Append((char)(text[pos + 2] + 128));
-                pos += 3;
-            }
             else
-                sb.Append(c);
+                sb.Append(text[pos++]);
         }
     }
 
-    private Entity get(object value)
-    {
-        var r = value as Ref;
-        return r != null && entities.TryGetValue(r.Id, out Entity e) ? e : null;
-    }
+    private Entity get(object value) => value is Ref r && entities.TryGetValue(r.Id, out Entity e) ? e : null;
 
-    private static object arg(Entity e, int i)
-    {
-        return e != null && i < e.Args.Count ? e.Args[i] : null;
-    }
+    private static object arg(Entity e, int i) => e != null && i < e.Args.Count ? e.Args[i] : null;
 
-    private static List<object> listArg(Entity e, int i)
-    {
-        return arg(e, i) as List<object> ?? new List<object>();
-    }
+    private static List<object> listArg(Entity e, int i) => arg(e, i) as List<object> ?? new List<object>();
 
-    private static double num(object value)
-    {
-        var n = value as Number;
-        if (n == null && value is Typed t && t.Args.Count > 0)
-            n = t.Args[0] as Number;
-        return n == null ? 0 : n.Value;
-    }
+    private static double num(object value) => value is Number n ? n.Value : value is Typed t && t.Args.Count > 0 ? num(t.Args[0]) : 0;
 
     private static string typeName(string upper)
     {
-        var known = typeNames.FirstOrDefault(n => n.ToUpperInvariant() == upper);
-        if (known != null)
-            return known;
-        return upper.Length > 3 ? "Ifc" + upper.Substring(3, 1) + upper.Substring(4).ToLowerInvariant() : upper;
+        string known = typeNames.FirstOrDefault(n => "IFC" + n.ToUpperInvariant() == upper);
+        return known != null ? "Ifc" + known : upper.Length > 4 ? "Ifc" + upper.Substring(3, 1) + upper.Substring(4).ToLowerInvariant() : upper;
     }
 
-    private static string clean(string value)
-    {
-        return (value ?? "").Replace(';', ',').Replace('\r', ' ').Replace('\n', ' ');
-    }
+    private static string clean(string value) => (value ?? "").Replace(';', ',').Replace('\r', ' ').Replace('\n', ' ');
 
     private float write(string outDir)
     {
@@ -289,11 +228,10 @@ public class IfcConverter
                 link(arg(e, 5), listArg(e, 4));
         }
         Directory.CreateDirectory(outDir);
-        using (var tree = new BinaryWriterBE(Path.Combine(outDir, "tree.bin")))
-        {
-            tree.Int(1);
-            writeNode(tree, project, new HashSet<int>());
-        }
+        var tree = new MemoryStream();
+        putInt(tree, 1);
+        writeNode(tree, project, new HashSet<int>());
+        File.WriteAllBytes(Path.Combine(outDir, "tree.bin"), tree.ToArray());
         writeData(Path.Combine(outDir, "data.bin"));
         float meterFactor = getMeterFactor();
         writeModel(Path.Combine(outDir, "model.bin"), meterFactor);
@@ -303,261 +241,232 @@ public class IfcConverter
 
     private void link(object parent, List<object> related)
     {
-        var r = parent as Ref;
-        if (r == null)
+        if (!(parent is Ref r))
             return;
         if (!children.ContainsKey(r.Id))
             children[r.Id] = new List<int>();
-        foreach (var child in related.OfType<Ref>())
-            children[r.Id].Add(child.Id);
+        children[r.Id].AddRange(related.OfType<Ref>().Select(c => c.Id));
     }
 
-    private void writeNode(BinaryWriterBE tree, Entity e, HashSet<int> visited)
+    /** A tree node: name, product id, child count, children; the products are the nodes, in this order. */
+    private void writeNode(Stream tree, Entity e, HashSet<int> visited)
     {
         visited.Add(e.Id);
         products.Add(e.Id);
-        tree.String(arg(e, 2) as string ?? typeName(e.Type));
-        tree.Int(e.Id);
+        putString(tree, arg(e, 2) as string ?? typeName(e.Type));
+        putInt(tree, e.Id);
         var kids = (children.TryGetValue(e.Id, out List<int> list) ? list : new List<int>())
             .Where(id => !visited.Contains(id) && entities.ContainsKey(id) && arg(entities[id], 0) is string).Distinct().ToList();
-        foreach (int id in kids)
-            visited.Add(id);
-        tree.Int(kids.Count);
+        kids.ForEach(id => visited.Add(id));
+        putInt(tree, kids.Count);
         foreach (int id in kids)
             writeNode(tree, entities[id], visited);
     }
 
+    /** Per product: id, length, lines "Global ID;;", "Name;;", "Type;;", then each property set's name and "NAME;;VALUE" lines. */
     private void writeData(string file)
     {
         var sets = new Dictionary<int, List<Entity>>();
         foreach (var rel in entities.Values.Where(e => e.Type == "IFCRELDEFINESBYPROPERTIES").OrderBy(e => e.Id))
         {
             var set = get(arg(rel, 5));
-            if (set == null || set.Type != "IFCPROPERTYSET")
-                continue;
-            foreach (var r in listArg(rel, 4).OfType<Ref>())
+            foreach (var r in listArg(rel, 4).OfType<Ref>().Where(r => set?.Type == "IFCPROPERTYSET"))
             {
                 if (!sets.ContainsKey(r.Id))
                     sets[r.Id] = new List<Entity>();
                 sets[r.Id].Add(set);
             }
         }
-        using (var data = new BinaryWriterBE(file))
+        var data = new MemoryStream();
+        foreach (int id in products)
         {
-            foreach (int id in products)
+            var e = entities[id];
+            var sb = new StringBuilder($"Global ID;;{clean(arg(e, 0) as string)}\nName;;{clean(arg(e, 2) as string)}\nType;;{typeName(e.Type)}\n");
+            foreach (var set in sets.TryGetValue(id, out List<Entity> s) ? s : new List<Entity>())
             {
-                var e = entities[id];
-                var sb = new StringBuilder();
-                sb.Append("Global ID;;").Append(clean(arg(e, 0) as string)).Append('\n');
-                sb.Append("Name;;").Append(clean(arg(e, 2) as string)).Append('\n');
-                sb.Append("Type;;").Append(typeName(e.Type)).Append('\n');
-                foreach (var set in sets.TryGetValue(id, out List<Entity> s) ? s : new List<Entity>())
-                {
-                    sb.Append(clean(arg(set, 2) as string ?? "Properties")).Append('\n');
-                    foreach (var prop in listArg(set, 4).Select(get).Where(p => p != null && p.Type == "IFCPROPERTYSINGLEVALUE"))
-                        sb.Append(clean(arg(prop, 0) as string)).Append(";;").Append(clean(valueText(arg(prop, 2)))).Append('\n');
-                }
-                byte[] bytes = Encoding.UTF8.GetBytes(sb.ToString());
-                data.Int(id);
-                data.Int(bytes.Length);
-                data.Bytes(bytes);
+                sb.Append(clean(arg(set, 2) as string ?? "Properties")).Append('\n');
+                foreach (var prop in listArg(set, 4).Select(get).Where(p => p?.Type == "IFCPROPERTYSINGLEVALUE"))
+                    sb.Append($"{clean(arg(prop, 0) as string)};;{clean(valueText(arg(prop, 2)))}\n");
             }
+            byte[] bytes = Encoding.UTF8.GetBytes(sb.ToString());
+            putInt(data, id);
+            putInt(data, bytes.Length);
+            data.Write(bytes);
         }
+        File.WriteAllBytes(file, data.ToArray());
     }
 
     private static string valueText(object value)
     {
         if (value is Typed t)
             return t.Args.Count > 0 ? valueText(t.Args[0]) : "";
-        if (value is Number n)
-            return n.Raw;
-        if (value is EnumValue en)
-            return en.Value;
         if (value is List<object> list)
             return string.Join(", ", list.Select(valueText));
-        return value as string ?? "";
+        return value is Number n ? n.Raw : value is EnumValue en ? en.Value : value as string ?? "";
     }
 
     private float getMeterFactor()
     {
-        foreach (var unit in entities.Values.Where(e => e.Type == "IFCSIUNIT").OrderBy(e => e.Id))
+        var unit = entities.Values.Where(e => e.Type == "IFCSIUNIT" && (arg(e, 1) as EnumValue)?.Value == "LENGTHUNIT").OrderBy(e => e.Id).FirstOrDefault();
+        switch ((arg(unit, 2) as EnumValue)?.Value)
         {
-            if ((arg(unit, 1) as EnumValue)?.Value != "LENGTHUNIT")
-                continue;
-            switch ((arg(unit, 2) as EnumValue)?.Value)
-            {
-                case "MILLI": return 0.001f;
-                case "CENTI": return 0.01f;
-                case "DECI": return 0.1f;
-                case "KILO": return 1000f;
-                default: return 1f;
-            }
+            case "MILLI": return 0.001f;
+            case "CENTI": return 0.01f;
+            case "DECI": return 0.1f;
+            case "KILO": return 1000f;
+            default: return 1f;
         }
-        return 1f;
     }
 
+    /** Meter factor, position, meshes (one per product), materials (one per IFC type), instances with identity matrices. */
     private void writeModel(string file, float meterFactor)
     {
-        var meshes = new List<Tuple<int, List<double[]>, List<double[]>>>();
-        var materialTypes = new List<string>();
-        var instances = new List<int[]>();
+        var meshes = new List<List<double[]>>();
+        var types = new List<string>();
+        var model = new MemoryStream();
+        foreach (float f in new[] { meterFactor, 0, 0, 0 })
+            putFloat(model, f);
+        var instances = new MemoryStream();
         foreach (int id in products)
         {
             var e = entities[id];
-            var vertices = new List<double[]>();
-            var normals = new List<double[]>();
+            var quads = new List<double[]>();
             double[] placement = getPlacement(get(arg(e, 5)), 0);
             foreach (var rep in listArg(get(arg(e, 6)), 2).Select(get).Where(r => r != null))
-            {
-                foreach (var item in listArg(rep, 3).Select(get).Where(i => i != null && i.Type == "IFCEXTRUDEDAREASOLID"))
-                    addBox(item, placement, vertices, normals);
-            }
-            if (vertices.Count == 0)
+                foreach (var item in listArg(rep, 3).Select(get).Where(i => i?.Type == "IFCEXTRUDEDAREASOLID"))
+                    addBox(item, placement, quads);
+            if (quads.Count == 0)
                 continue;
             string type = typeName(e.Type);
-            if (!materialTypes.Contains(type))
-                materialTypes.Add(type);
-            instances.Add(new[] { meshes.Count, id, materialTypes.IndexOf(type) });
-            meshes.Add(Tuple.Create(meshes.Count, vertices, normals));
+            if (!types.Contains(type))
+                types.Add(type);
+            foreach (int value in new[] { meshes.Count, id, types.IndexOf(type) })
+                putInt(instances, value);
+            for (int i = 0; i < 16; i++)
+                putFloat(instances, i % 5 == 0 ? 1 : 0);
+            meshes.Add(quads);
         }
-        using (var model = new BinaryWriterBE(file))
+        putInt(model, meshes.Count);
+        for (int m = 0; m < meshes.Count; m++)
         {
-            model.Float(meterFactor);
-            model.Float(0);
-            model.Float(0);
-            model.Float(0);
-            model.Int(meshes.Count);
-            foreach (var mesh in meshes)
+            var vertices = meshes[m];
+            putInt(model, m);
+            for (int part = 0; part < 2; part++)
             {
-                model.Int(mesh.Item1);
-                model.Int(mesh.Item2.Count);
-                foreach (var v in mesh.Item2)
-                    model.Vector(v);
-                model.Int(mesh.Item3.Count);
-                foreach (var n in mesh.Item3)
-                    model.Vector(n);
-                model.Int(mesh.Item2.Count / 4 * 6);
-                for (int q = 0; q < mesh.Item2.Count; q += 4)
-                    foreach (int i in new[] { 0, 1, 2, 0, 2, 3 })
-                        model.Int(q + i);
+                putInt(model, vertices.Count / 2);
+                for (int i = part; i < vertices.Count; i += 2)
+                    foreach (double v in vertices[i])
+                        putFloat(model, (float)v);
             }
-            model.Int(materialTypes.Count);
-            for (int i = 0; i < materialTypes.Count; i++)
-            {
-                model.Int(i);
-                foreach (float c in colorOf(materialTypes[i]))
-                    model.Float(c);
-            }
-            model.Int(instances.Count);
-            foreach (var instance in instances)
-            {
-                model.Int(instance[0]);
-                model.Int(instance[1]);
-                model.Int(instance[2]);
-                for (int i = 0; i < 16; i++)
-                    model.Float(i % 5 == 0 ? 1 : 0);
-            }
+            putInt(model, vertices.Count / 8 * 6);
+            for (int q = 0; q < vertices.Count / 2; q += 4)
+                foreach (int i in new[] { 0, 1, 2, 0, 2, 3 })
+                    putInt(model, q + i);
         }
+        putInt(model, types.Count);
+        for (int i = 0; i < types.Count; i++)
+        {
+            putInt(model, i);
+            foreach (float c in colorOf(types[i]))
+                putFloat(model, c);
+        }
+        putInt(model, meshes.Count);
+        instances.WriteTo(model);
+        File.WriteAllBytes(file, model.ToArray());
     }
 
     private static float[] colorOf(string type)
     {
         if (type.StartsWith("IfcWall"))
             return new[] { 0.75f, 0.75f, 0.75f, 1f };
-        if (type == "IfcSlab" || type == "IfcCovering")
-            return new[] { 0.9f, 0.9f, 0.85f, 1f };
-        if (type == "IfcWindow")
-            return new[] { 0.6f, 0.8f, 1f, 0.4f };
-        if (type == "IfcDoor")
-            return new[] { 0.6f, 0.4f, 0.2f, 1f };
-        if (type == "IfcRoof")
-            return new[] { 0.7f, 0.3f, 0.2f, 1f };
-        if (type == "IfcBeam" || type == "IfcColumn" || type == "IfcMember")
-            return new[] { 0.6f, 0.6f, 0.65f, 1f };
-        return new[] { 0.8f, 0.8f, 0.8f, 1f };
+        switch (type)
+        {
+            case "IfcSlab": case "IfcCovering": return new[] { 0.9f, 0.9f, 0.85f, 1f };
+            case "IfcWindow": return new[] { 0.6f, 0.8f, 1f, 0.4f };
+            case "IfcDoor": return new[] { 0.6f, 0.4f, 0.2f, 1f };
+            case "IfcRoof": return new[] { 0.7f, 0.3f, 0.2f, 1f };
+            case "IfcBeam": case "IfcColumn": case "IfcMember": return new[] { 0.6f, 0.6f, 0.65f, 1f };
+            default: return new[] { 0.8f, 0.8f, 0.8f, 1f };
+        }
     }
 
-    // Matrices are 4x4 row-major arrays: element (r, c) at r * 4 + c.
-    private static double[] identity()
-    {
-        return new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
-    }
+    // Matrices: 4x4 row-major arrays, element (r, c) at r * 4 + c; IFC coordinates.
+
+    private static double[] identity() => new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
 
     private static double[] multiply(double[] a, double[] b)
     {
         var m = new double[16];
-        for (int r = 0; r < 4; r++)
-            for (int c = 0; c < 4; c++)
-                for (int k = 0; k < 4; k++)
-                    m[r * 4 + c] += a[r * 4 + k] * b[k * 4 + c];
+        for (int i = 0; i < 64; i++)
+            m[i / 16 * 4 + i % 4] += a[i / 16 * 4 + i / 4 % 4] * b[i / 4 % 4 * 4 + i % 4];
         return m;
     }
 
     private static double[] transform(double[] m, double x, double y, double z, double w)
     {
-        var v = new[] { x, y, z, w };
-        var result = new double[3];
-        for (int r = 0; r < 3; r++)
-            result[r] = m[r * 4] * v[0] + m[r * 4 + 1] * v[1] + m[r * 4 + 2] * v[2] + m[r * 4 + 3] * v[3];
-        return result;
+        return Enumerable.Range(0, 3).Select(r => m[r * 4] * x + m[r * 4 + 1] * y + m[r * 4 + 2] * z + m[r * 4 + 3] * w).ToArray();
     }
+
+    private static double dot(double[] a, double[] b) => a[0] * b[0] + a[1] * b[1] + a[2] * b[2];
 
     private static double[] normalize(double[] v)
     {
-        double length = Math.Sqrt(v[0] * v[0] + v[1] * v[1] + v[2] * v[2]);
-        return length < 1e-12 ? v : new[] { v[0] / length, v[1] / length, v[2] / length };
+        double length = Math.Sqrt(dot(v, v));
+        return length < 1e-12 ? v : v.Select(c => c / length).ToArray();
     }
 
-    private static double[] cross(double[] a, double[] b)
+    private static double[] cross(double[] a, double[] b) => new[] { a[1] * b[2] - a[2] * b[1], a[2] * b[0] - a[0] * b[2], a[0] * b[1] - a[1] * b[0] };
+
+    private static double[] sub(double[] a, double[] b) => new[] { a[0] - b[0], a[1] - b[1], a[2] - b[2] };
+
+    /** The coordinates of an IfcCartesianPoint or the ratios of an IfcDirection, padded to 3; null when absent. */
+    private double[] coordinates(object value)
     {
-        return new[] { a[1] * b[2] - a[2] * b[1], a[2] * b[0] - a[0] * b[2], a[0] * b[1] - a[1] * b[0] };
+        var e = get(value);
+        if (e == null)
+            return null;
+        var list = listArg(e, 0);
+        return Enumerable.Range(0, 3).Select(i => i < list.Count ? num(list[i]) : 0).ToArray();
     }
 
-    private double[] coordinates(object point, int count)
-    {
-        var list = listArg(get(point), 0);
-        var v = new double[count];
-        for (int i = 0; i < count && i < list.Count; i++)
-            v[i] = num(list[i]);
-        return v;
-    }
-
+    /** IfcAxis2Placement3D (Location, Axis, RefDirection) or IfcAxis2Placement2D (Location, RefDirection). */
     private double[] axisPlacement(Entity p)
     {
         if (p == null)
             return identity();
         bool is2D = p.Type == "IFCAXIS2PLACEMENT2D";
-        double[] location = coordinates(arg(p, 0), 3);
-        double[] z = is2D || get(arg(p, 1)) == null ? new double[] { 0, 0, 1 } : normalize(coordinates(arg(p, 1), 3));
-        var refDir = get(arg(p, is2D ? 1 : 2));
-        double[] x = refDir == null ? new double[] { 1, 0, 0 } : coordinates(arg(p, is2D ? 1 : 2), 3);
-        if (refDir == null && Math.Abs(z[0]) > 0.9)
-            x = new double[] { 0, 1, 0 };
-        double dot = x[0] * z[0] + x[1] * z[1] + x[2] * z[2];
-        x = normalize(new[] { x[0] - dot * z[0], x[1] - dot * z[1], x[2] - dot * z[2] });
+        double[] location = coordinates(arg(p, 0)) ?? new double[3];
+        double[] z = (is2D ? null : coordinates(arg(p, 1))) ?? new double[] { 0, 0, 1 };
+        z = normalize(z);
+        double[] x = coordinates(arg(p, is2D ? 1 : 2)) ?? (Math.Abs(z[0]) > 0.9 ? new double[] { 0, 1, 0 } : new double[] { 1, 0, 0 });
+        double d = dot(x, z);
+        x = normalize(new[] { x[0] - d * z[0], x[1] - d * z[1], x[2] - d * z[2] });
         double[] y = cross(z, x);
         return new[] { x[0], y[0], z[0], location[0], x[1], y[1], z[1], location[1], x[2], y[2], z[2], location[2], 0, 0, 0, 1 };
     }
 
+    /** IfcLocalPlacement (PlacementRelTo, RelativePlacement), resolved to the world. */
     private double[] getPlacement(Entity p, int depth)
     {
         if (p == null || p.Type != "IFCLOCALPLACEMENT" || depth > 100)
             return identity();
-        if (placements.TryGetValue(p.Id, out double[] known))
-            return known;
-        double[] m = multiply(getPlacement(get(arg(p, 0)), depth + 1), axisPlacement(get(arg(p, 1))));
-        placements[p.Id] = m;
+        if (!placements.TryGetValue(p.Id, out double[] m))
+            placements[p.Id] = m = multiply(getPlacement(get(arg(p, 0)), depth + 1), axisPlacement(get(arg(p, 1))));
         return m;
     }
 
-    private void addBox(Entity solid, double[] placement, List<double[]> vertices, List<double[]> normals)
+    /**
+     * IfcExtrudedAreaSolid (SweptArea, Position, ExtrudedDirection, Depth) of an IfcRectangleProfileDef
+     * (ProfileType, ProfileName, Position, XDim, YDim): six quads, each vertex followed by its face normal, as (-X, Z, Y).
+     */
+    private void addBox(Entity solid, double[] placement, List<double[]> quads)
     {
         var profile = get(arg(solid, 0));
-        if (profile == null || profile.Type != "IFCRECTANGLEPROFILEDEF")
+        if (profile?.Type != "IFCRECTANGLEPROFILEDEF")
             return;
-        double[] m = multiply(multiply(placement, axisPlacement(get(arg(solid, 1)))), axisPlacement(get(arg(profile, 2))));
         double[] solidPos = multiply(placement, axisPlacement(get(arg(solid, 1))));
-        double[] dir = get(arg(solid, 2)) == null ? new double[] { 0, 0, 1 } : normalize(coordinates(arg(solid, 2), 3));
+        double[] m = multiply(solidPos, axisPlacement(get(arg(profile, 2))));
+        double[] dir = normalize(coordinates(arg(solid, 2)) ?? new double[] { 0, 0, 1 });
         double depth = num(arg(solid, 3));
         double[] extrusion = transform(solidPos, dir[0] * depth, dir[1] * depth, dir[2] * depth, 0);
         double hx = num(arg(profile, 3)) / 2, hy = num(arg(profile, 4)) / 2;
@@ -566,38 +475,27 @@ public class IfcConverter
             corners.Add(transform(m, c[0], c[1], 0, 1));
         for (int i = 0; i < 4; i++)
             corners.Add(new[] { corners[i][0] + extrusion[0], corners[i][1] + extrusion[1], corners[i][2] + extrusion[2] });
-        var center = new double[3];
-        foreach (var c in corners)
-            for (int k = 0; k < 3; k++)
-                center[k] += c[k] / 8;
+        double[] center = Enumerable.Range(0, 3).Select(k => corners.Average(c => c[k])).ToArray();
         int[][] faces = { new[] { 0, 1, 2, 3 }, new[] { 4, 5, 6, 7 }, new[] { 0, 1, 5, 4 }, new[] { 1, 2, 6, 5 }, new[] { 2, 3, 7, 6 }, new[] { 3, 0, 4, 7 } };
         foreach (var face in faces)
         {
             var q = face.Select(i => corners[i]).ToList();
             double[] n = normalize(cross(sub(q[1], q[0]), sub(q[2], q[0])));
-            double[] faceCenter = new double[3];
-            foreach (var c in q)
-                for (int k = 0; k < 3; k++)
-                    faceCenter[k] += c[k] / 4;
-            double[] outward = sub(faceCenter, center);
-            if (n[0] * outward[0] + n[1] * outward[1] + n[2] * outward[2] < 0)
+            double[] faceCenter = Enumerable.Range(0, 3).Select(k => q.Average(c => c[k])).ToArray();
+            if (dot(n, sub(faceCenter, center)) < 0)
             {
                 q.Reverse();
-                n = new[] { -n[0], -n[1], -n[2] };
+                n = n.Select(c => -c).ToArray();
             }
             foreach (var c in q)
             {
-                vertices.Add(new[] { -c[0], c[2], c[1] });
-                normals.Add(new[] { -n[0], n[2], n[1] });
+                quads.Add(new[] { -c[0], c[2], c[1] });
+                quads.Add(new[] { -n[0], n[2], n[1] });
             }
         }
     }
 
-    private static double[] sub(double[] a, double[] b)
-    {
-        return new[] { a[0] - b[0], a[1] - b[1], a[2] - b[2] };
-    }
-
+    /** The XML of AppSchedule: IfcTask (Identification at 5, TaskTime at 11) with IfcTaskTime ScheduleStart/Finish, products by IfcRelAssignsToProcess. */
     private void writeSchedule(string file)
     {
         var schedule = new AppSchedule();
@@ -605,7 +503,7 @@ public class IfcConverter
         foreach (var task in entities.Values.Where(e => e.Type == "IFCTASK").OrderBy(e => e.Id))
         {
             var time = get(arg(task, 11));
-            if (time == null || !(arg(time, 5) is string start) || !(arg(time, 6) is string finish))
+            if (!(arg(time, 5) is string start) || !(arg(time, 6) is string finish))
                 continue;
             string id = arg(task, 5) as string ?? arg(task, 2) as string ?? "#" + task.Id;
             var appTask = new AppTask { ID = id, Name = arg(task, 2) as string ?? id };
@@ -621,54 +519,24 @@ public class IfcConverter
             new XmlSerializer(typeof(AppSchedule)).Serialize(stream, schedule);
     }
 
-    /**
-     * Writes big-endian integers, floats and length-prefixed UTF-8 strings.
-     */
-    private class BinaryWriterBE : IDisposable
+    private static void putInt(Stream stream, int value)
     {
-        private FileStream stream;
+        var bytes = new byte[4];
+        BinaryPrimitives.WriteInt32BigEndian(bytes, value);
+        stream.Write(bytes);
+    }
 
-        public BinaryWriterBE(string file)
-        {
-            stream = new FileStream(file, FileMode.Create);
-        }
+    private static void putFloat(Stream stream, float value)
+    {
+        var bytes = new byte[4];
+        BinaryPrimitives.WriteSingleBigEndian(bytes, value);
+        stream.Write(bytes);
+    }
 
-        public void Int(int value)
-        {
-            var bytes = new byte[4];
-            BinaryPrimitives.WriteInt32BigEndian(bytes, value);
-            Bytes(bytes);
-        }
-
-        public void Float(float value)
-        {
-            var bytes = new byte[4];
-            BinaryPrimitives.WriteSingleBigEndian(bytes, value);
-            Bytes(bytes);
-        }
-
-        public void Vector(double[] v)
-        {
-            Float((float)v[0]);
-            Float((float)v[1]);
-            Float((float)v[2]);
-        }
-
-        public void String(string value)
-        {
-            byte[] bytes = Encoding.UTF8.GetBytes(value ?? "");
-            Int(bytes.Length);
-            Bytes(bytes);
-        }
-
-        public void Bytes(byte[] bytes)
-        {
-            stream.Write(bytes, 0, bytes.Length);
-        }
-
-        public void Dispose()
-        {
-            stream.Dispose();
-        }
+    private static void putString(Stream stream, string value)
+    {
+        byte[] bytes = Encoding.UTF8.GetBytes(value ?? "");
+        putInt(stream, bytes.Length);
+        stream.Write(bytes);
     }
 }
