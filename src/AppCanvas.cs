@@ -92,7 +92,7 @@ public class AppCanvas : MonoBehaviour /* Singleton */
             _confirmCallback();
     }
 
-    public void FadePages(PageScript currentPage, PageScript targetPage, bool isBack)
+    public void FadePages(PageScript currentPage, PageScript targetPage, bool isBack = false)
     {
         _fadeCurrent = currentPage;
         _fadeTarget = targetPage;

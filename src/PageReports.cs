@@ -109,7 +109,7 @@ public class PageReports : PageScript
 
         foreach (var info in reportList.ReportInfos.Where(k => date == null || k.Date == date.Value).OrderBy(k => k.Date).Reverse())
         {
-            if (projectPermissions.UserRole != UserRole.Admin && info.CreatedBy != AppData.current.User.EMail) continue;
+            if (projectPermissions.UserRole != Role.OwnerOrSupervision && info.CreatedBy != AppData.current.User.EMail) continue;
             if (status != null && info.Status != status.Value) continue;
 
             var gameObject = Instantiate(rowPrefab, list);

@@ -188,7 +188,7 @@ public class PageViewreport : PageScript
         }
 
         //Buttons
-        if (report.Status == AppReportStatus.Created && BimApp.current.reportsPage.projectPermissions.UserRole == Role.OwnerOrSupervision)
+        if (report.Status == AppReportStatus.Open && BimApp.current.reportsPage.projectPermissions.UserRole == Role.OwnerOrSupervision)
         {
             btn_download.SetActive(false);
             btn_sign.SetActive(true);
