@@ -3,6 +3,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using UnityEngine.Events;
 
 namespace UnityEngine
@@ -226,7 +227,8 @@ namespace UnityEngine
             {
                 return null;
             }
-            object obj = Activator.CreateInstance(value.GetType(), true);
+            Type t = value.GetType();
+            object obj = t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null ? Activator.CreateInstance(t, true) : RuntimeHelpers.GetUninitializedObject(t);
             CopyFields(value, obj, map, depth + 1);
             return obj;
         }

@@ -2,6 +2,7 @@
 // Unity's conventions: left-handed, +X right, +Y up, +Z forward; Euler angles apply Z, then X, then Y.
 using System;
 using System.Globalization;
+using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
@@ -76,7 +77,7 @@ namespace UnityEngine
             return m > 1e-5f ? v / m : zero;
         }
 
-        public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
+        internal static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
@@ -171,16 +172,13 @@ namespace UnityEngine
                 }
                 return new Vector3(Deg(ex), Deg(ey), Deg(ez));
             }
-            set
-            {
-                this = Euler(value);
-            }
+            set => this = Euler(value);
         }
 
         static float Deg(double rad)
         {
             double d = rad * 180.0 / Math.PI % 360.0;
-            return (float)(d < 0 ? d + 360.0 : d);
+            return (float)(d < 0 ? d + 360.0 : d + 0.0);
         }
 
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
@@ -272,77 +270,20 @@ namespace UnityEngine
         public float m02, m12, m22, m32;
         public float m03, m13, m23, m33;
 
-        public static Matrix4x4 identity
-        {
-            get
-            {
-                Matrix4x4 m = new Matrix4x4();
-                m.m00 = m.m11 = m.m22 = m.m33 = 1;
-                return m;
-            }
-        }
-
         public float this[int row, int column]
         {
-            get
-            {
-                return this[row + column * 4];
-            }
-            set
-            {
-                this[row + column * 4] = value;
-            }
+            get => this[row + column * 4];
+            set => this[row + column * 4] = value;
         }
 
+        // The fields lie in column-major order: m00, m10, m20, m30, m01, ...
         float this[int i]
         {
-            get
-            {
-                switch (i)
-                {
-                    case 0: return m00;
-                    case 1: return m10;
-                    case 2: return m20;
-                    case 3: return m30;
-                    case 4: return m01;
-                    case 5: return m11;
-                    case 6: return m21;
-                    case 7: return m31;
-                    case 8: return m02;
-                    case 9: return m12;
-                    case 10: return m22;
-                    case 11: return m32;
-                    case 12: return m03;
-                    case 13: return m13;
-                    case 14: return m23;
-                    case 15: return m33;
-                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
-                }
-            }
-            set
-            {
-                switch (i)
-                {
-                    case 0: m00 = value; break;
-                    case 1: m10 = value; break;
-                    case 2: m20 = value; break;
-                    case 3: m30 = value; break;
-                    case 4: m01 = value; break;
-                    case 5: m11 = value; break;
-                    case 6: m21 = value; break;
-                    case 7: m31 = value; break;
-                    case 8: m02 = value; break;
-                    case 9: m12 = value; break;
-                    case 10: m22 = value; break;
-                    case 11: m32 = value; break;
-                    case 12: m03 = value; break;
-                    case 13: m13 = value; break;
-                    case 14: m23 = value; break;
-                    case 15: m33 = value; break;
-                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
-                }
-            }
+            get => Unsafe.Add(ref m00, Check(i));
+            set => Unsafe.Add(ref m00, Check(i)) = value;
         }
+
+        static int Check(int i) => i >= 0 && i < 16 ? i : throw new IndexOutOfRangeException("Invalid matrix index!");
 
         public Matrix4x4 transpose
         {
@@ -421,7 +362,7 @@ namespace UnityEngine
             }
         }
 
-        public static Matrix4x4 Rotate(Quaternion q)
+        internal static Matrix4x4 Rotate(Quaternion q)
         {
             float x = q.x * 2, y = q.y * 2, z = q.z * 2;
             float xx = q.x * x, yy = q.y * y, zz = q.z * z;
@@ -580,14 +521,8 @@ namespace UnityEngine
 
         public Vector3 direction
         {
-            get
-            {
-                return dir;
-            }
-            set
-            {
-                dir = Vector3.Normalize(value);
-            }
+            get => dir;
+            set => dir = Vector3.Normalize(value);
         }
 
         public Vector3 GetPoint(float distance) => origin + dir * distance;

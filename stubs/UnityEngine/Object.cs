@@ -35,14 +35,8 @@ namespace UnityEngine
 
         public virtual string name
         {
-            get
-            {
-                return m_Name;
-            }
-            set
-            {
-                m_Name = value;
-            }
+            get => m_Name;
+            set => m_Name = value;
         }
 
         public static implicit operator bool(Object o) => !IsNull(o);
@@ -200,26 +194,14 @@ namespace UnityEngine
 
         public override string name
         {
-            get
-            {
-                return go.name;
-            }
-            set
-            {
-                go.name = value;
-            }
+            get => go.name;
+            set => go.name = value;
         }
 
         public string tag
         {
-            get
-            {
-                return go.tag;
-            }
-            set
-            {
-                go.tag = value;
-            }
+            get => go.tag;
+            set => go.tag = value;
         }
 
         public T GetComponent<T>() => go.GetComponent<T>();
@@ -232,14 +214,8 @@ namespace UnityEngine
 
         public bool enabled
         {
-            get
-            {
-                return m_Enabled;
-            }
-            set
-            {
-                m_Enabled = value;
-            }
+            get => m_Enabled;
+            set => m_Enabled = value;
         }
     }
 

@@ -10,14 +10,8 @@ namespace UnityEngine
 
         public bool enabled
         {
-            get
-            {
-                return m_Enabled;
-            }
-            set
-            {
-                m_Enabled = value;
-            }
+            get => m_Enabled;
+            set => m_Enabled = value;
         }
     }
 
@@ -27,14 +21,8 @@ namespace UnityEngine
 
         public Mesh sharedMesh
         {
-            get
-            {
-                return m_Mesh;
-            }
-            set
-            {
-                m_Mesh = value;
-            }
+            get => m_Mesh;
+            set => m_Mesh = value;
         }
     }
 

@@ -193,7 +193,7 @@ namespace UnityEngine
         {
         }
 
-        public Color GetPixel(int x, int y)
+        Color GetPixel(int x, int y)
         {
             int i = (y * width + x) * 4;
             return new Color(pixels[i] / 255f, pixels[i + 1] / 255f, pixels[i + 2] / 255f, pixels[i + 3] / 255f);
@@ -281,10 +281,7 @@ namespace UnityEngine
 
         public Vector3[] vertices
         {
-            get
-            {
-                return (Vector3[])verts.Clone();
-            }
+            get => (Vector3[])verts.Clone();
             set
             {
                 verts = (Vector3[])(value ?? new Vector3[0]).Clone();
@@ -313,14 +310,8 @@ namespace UnityEngine
 
         public Mesh sharedMesh
         {
-            get
-            {
-                return m_Mesh;
-            }
-            set
-            {
-                m_Mesh = value;
-            }
+            get => m_Mesh;
+            set => m_Mesh = value;
         }
     }
 
@@ -331,39 +322,21 @@ namespace UnityEngine
 
         public bool enabled
         {
-            get
-            {
-                return m_Enabled;
-            }
-            set
-            {
-                m_Enabled = value;
-            }
+            get => m_Enabled;
+            set => m_Enabled = value;
         }
 
         public Material sharedMaterial
         {
-            get
-            {
-                return m_Material;
-            }
-            set
-            {
-                m_Material = value;
-            }
+            get => m_Material;
+            set => m_Material = value;
         }
 
         // Unity gives this renderer its own copy; here it is the shared material.
         public Material material
         {
-            get
-            {
-                return m_Material;
-            }
-            set
-            {
-                m_Material = value;
-            }
+            get => m_Material;
+            set => m_Material = value;
         }
     }
 
@@ -382,74 +355,38 @@ namespace UnityEngine
 
         public float fieldOfView
         {
-            get
-            {
-                return m_FieldOfView;
-            }
-            set
-            {
-                m_FieldOfView = value;
-            }
+            get => m_FieldOfView;
+            set => m_FieldOfView = value;
         }
 
         public bool orthographic
         {
-            get
-            {
-                return m_Orthographic;
-            }
-            set
-            {
-                m_Orthographic = value;
-            }
+            get => m_Orthographic;
+            set => m_Orthographic = value;
         }
 
         public float orthographicSize
         {
-            get
-            {
-                return m_OrthographicSize;
-            }
-            set
-            {
-                m_OrthographicSize = value;
-            }
+            get => m_OrthographicSize;
+            set => m_OrthographicSize = value;
         }
 
         public float nearClipPlane
         {
-            get
-            {
-                return m_NearClipPlane;
-            }
-            set
-            {
-                m_NearClipPlane = value;
-            }
+            get => m_NearClipPlane;
+            set => m_NearClipPlane = value;
         }
 
         public CameraClearFlags clearFlags
         {
-            get
-            {
-                return m_ClearFlags;
-            }
-            set
-            {
-                m_ClearFlags = value;
-            }
+            get => m_ClearFlags;
+            set => m_ClearFlags = value;
         }
 
         public RenderTexture targetTexture
         {
-            get
-            {
-                return m_TargetTexture;
-            }
-            set
-            {
-                m_TargetTexture = value;
-            }
+            get => m_TargetTexture;
+            set => m_TargetTexture = value;
         }
 
         int PixelWidth => m_TargetTexture != null ? m_TargetTexture.width : Screen.width;

@@ -25,14 +25,8 @@ namespace UnityEngine
 
         public Transform parent
         {
-            get
-            {
-                return parentTransform;
-            }
-            set
-            {
-                SetParent(value);
-            }
+            get => parentTransform;
+            set => SetParent(value);
         }
 
         public int childCount => children.Count;
@@ -139,62 +133,32 @@ namespace UnityEngine
 
         public Vector3 localPosition
         {
-            get
-            {
-                return m_LocalPosition;
-            }
-            set
-            {
-                m_LocalPosition = value;
-            }
+            get => m_LocalPosition;
+            set => m_LocalPosition = value;
         }
 
         public Quaternion localRotation
         {
-            get
-            {
-                return m_LocalRotation;
-            }
-            set
-            {
-                m_LocalRotation = value;
-            }
+            get => m_LocalRotation;
+            set => m_LocalRotation = value;
         }
 
         public Vector3 localScale
         {
-            get
-            {
-                return m_LocalScale;
-            }
-            set
-            {
-                m_LocalScale = value;
-            }
+            get => m_LocalScale;
+            set => m_LocalScale = value;
         }
 
         public Vector3 position
         {
-            get
-            {
-                return parentTransform != null ? parentTransform.localToWorldMatrix.MultiplyPoint3x4(m_LocalPosition) : m_LocalPosition;
-            }
-            set
-            {
-                m_LocalPosition = parentTransform != null ? parentTransform.worldToLocalMatrix.MultiplyPoint3x4(value) : value;
-            }
+            get => parentTransform != null ? parentTransform.localToWorldMatrix.MultiplyPoint3x4(m_LocalPosition) : m_LocalPosition;
+            set => m_LocalPosition = parentTransform != null ? parentTransform.worldToLocalMatrix.MultiplyPoint3x4(value) : value;
         }
 
         public Quaternion rotation
         {
-            get
-            {
-                return parentTransform != null ? parentTransform.rotation * m_LocalRotation : m_LocalRotation;
-            }
-            set
-            {
-                m_LocalRotation = parentTransform != null ? Quaternion.Inverse(parentTransform.rotation) * value : value;
-            }
+            get => parentTransform != null ? parentTransform.rotation * m_LocalRotation : m_LocalRotation;
+            set => m_LocalRotation = parentTransform != null ? Quaternion.Inverse(parentTransform.rotation) * value : value;
         }
 
         internal Vector3 lossyScale
@@ -212,14 +176,8 @@ namespace UnityEngine
 
         public Vector3 eulerAngles
         {
-            get
-            {
-                return rotation.eulerAngles;
-            }
-            set
-            {
-                rotation = Quaternion.Euler(value);
-            }
+            get => rotation.eulerAngles;
+            set => rotation = Quaternion.Euler(value);
         }
 
         public Vector3 forward => rotation * Vector3.forward;
@@ -272,70 +230,37 @@ namespace UnityEngine
 
         public Vector2 anchorMin
         {
-            get
-            {
-                return m_AnchorMin;
-            }
-            set
-            {
-                m_AnchorMin = value;
-            }
+            get => m_AnchorMin;
+            set => m_AnchorMin = value;
         }
 
         public Vector2 anchorMax
         {
-            get
-            {
-                return m_AnchorMax;
-            }
-            set
-            {
-                m_AnchorMax = value;
-            }
+            get => m_AnchorMax;
+            set => m_AnchorMax = value;
         }
 
         public Vector2 pivot
         {
-            get
-            {
-                return m_Pivot;
-            }
-            set
-            {
-                m_Pivot = value;
-            }
+            get => m_Pivot;
+            set => m_Pivot = value;
         }
 
         public Vector2 sizeDelta
         {
-            get
-            {
-                return m_SizeDelta;
-            }
-            set
-            {
-                m_SizeDelta = value;
-            }
+            get => m_SizeDelta;
+            set => m_SizeDelta = value;
         }
 
         public Vector2 anchoredPosition
         {
-            get
-            {
-                return m_AnchoredPosition;
-            }
-            set
-            {
-                m_AnchoredPosition = value;
-            }
+            get => m_AnchoredPosition;
+            set => m_AnchoredPosition = value;
         }
 
         public Vector2 offsetMin
         {
-            get
-            {
-                return m_AnchoredPosition - new Vector2(m_SizeDelta.x * m_Pivot.x, m_SizeDelta.y * m_Pivot.y);
-            }
+            get => m_AnchoredPosition - new Vector2(m_SizeDelta.x * m_Pivot.x, m_SizeDelta.y * m_Pivot.y);
             set
             {
                 Vector2 max = offsetMax;
@@ -345,10 +270,7 @@ namespace UnityEngine
 
         public Vector2 offsetMax
         {
-            get
-            {
-                return m_AnchoredPosition + new Vector2(m_SizeDelta.x * (1 - m_Pivot.x), m_SizeDelta.y * (1 - m_Pivot.y));
-            }
+            get => m_AnchoredPosition + new Vector2(m_SizeDelta.x * (1 - m_Pivot.x), m_SizeDelta.y * (1 - m_Pivot.y));
             set
             {
                 Vector2 min = offsetMin;

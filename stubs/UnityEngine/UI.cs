@@ -50,14 +50,8 @@ namespace UnityEngine.UI
 
         public Color color
         {
-            get
-            {
-                return m_Color;
-            }
-            set
-            {
-                m_Color = value;
-            }
+            get => m_Color;
+            set => m_Color = value;
         }
     }
 
@@ -68,26 +62,14 @@ namespace UnityEngine.UI
 
         public string text
         {
-            get
-            {
-                return m_Text;
-            }
-            set
-            {
-                m_Text = value ?? "";
-            }
+            get => m_Text;
+            set => m_Text = value ?? "";
         }
 
         public TextAnchor alignment
         {
-            get
-            {
-                return m_Alignment;
-            }
-            set
-            {
-                m_Alignment = value;
-            }
+            get => m_Alignment;
+            set => m_Alignment = value;
         }
     }
 
@@ -97,14 +79,8 @@ namespace UnityEngine.UI
 
         public Sprite sprite
         {
-            get
-            {
-                return m_Sprite;
-            }
-            set
-            {
-                m_Sprite = value;
-            }
+            get => m_Sprite;
+            set => m_Sprite = value;
         }
     }
 
@@ -114,14 +90,8 @@ namespace UnityEngine.UI
 
         public Texture texture
         {
-            get
-            {
-                return m_Texture;
-            }
-            set
-            {
-                m_Texture = value;
-            }
+            get => m_Texture;
+            set => m_Texture = value;
         }
     }
 
@@ -144,26 +114,14 @@ namespace UnityEngine.UI
 
         public bool interactable
         {
-            get
-            {
-                return m_Interactable;
-            }
-            set
-            {
-                m_Interactable = value;
-            }
+            get => m_Interactable;
+            set => m_Interactable = value;
         }
 
         public ColorBlock colors
         {
-            get
-            {
-                return m_Colors;
-            }
-            set
-            {
-                m_Colors = value;
-            }
+            get => m_Colors;
+            set => m_Colors = value;
         }
 
         // Gives this control the keyboard focus; there is no focus to show here.
@@ -183,14 +141,8 @@ namespace UnityEngine.UI
 
         public ButtonClickedEvent onClick
         {
-            get
-            {
-                return m_OnClick;
-            }
-            set
-            {
-                m_OnClick = value;
-            }
+            get => m_OnClick;
+            set => m_OnClick = value;
         }
     }
 
@@ -207,10 +159,7 @@ namespace UnityEngine.UI
         // Setting a new value invokes onValueChanged.
         public bool isOn
         {
-            get
-            {
-                return m_IsOn;
-            }
+            get => m_IsOn;
             set
             {
                 if (m_IsOn != value)
@@ -228,14 +177,8 @@ namespace UnityEngine.UI
 
         public string text
         {
-            get
-            {
-                return m_Text;
-            }
-            set
-            {
-                m_Text = value ?? "";
-            }
+            get => m_Text;
+            set => m_Text = value ?? "";
         }
     }
 
@@ -249,26 +192,14 @@ namespace UnityEngine.UI
 
             public string text
             {
-                get
-                {
-                    return m_Text;
-                }
-                set
-                {
-                    m_Text = value;
-                }
+                get => m_Text;
+                set => m_Text = value;
             }
 
             public Sprite image
             {
-                get
-                {
-                    return m_Image;
-                }
-                set
-                {
-                    m_Image = value;
-                }
+                get => m_Image;
+                set => m_Image = value;
             }
         }
 
@@ -283,23 +214,14 @@ namespace UnityEngine.UI
 
         public List<OptionData> options
         {
-            get
-            {
-                return m_Options;
-            }
-            set
-            {
-                m_Options = value;
-            }
+            get => m_Options;
+            set => m_Options = value;
         }
 
         // Setting a new value (clamped to the options) invokes onValueChanged.
         public int value
         {
-            get
-            {
-                return m_Value;
-            }
+            get => m_Value;
             set
             {
                 int v = Math.Clamp(value, 0, Math.Max(0, m_Options.Count - 1));
