@@ -198,25 +198,13 @@ namespace UnityEngine
             set => go.name = value;
         }
 
-        public string tag
-        {
-            get => go.tag;
-            set => go.tag = value;
-        }
-
         public T GetComponent<T>() => go.GetComponent<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
     }
 
     public class Behaviour : Component
     {
-        [SerializeField] bool m_Enabled = true;
-
-        public bool enabled
-        {
-            get => m_Enabled;
-            set => m_Enabled = value;
-        }
+        [field: SerializeField] public bool enabled { get; set; } = true;
     }
 
     public class MonoBehaviour : Behaviour

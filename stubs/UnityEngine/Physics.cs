@@ -6,24 +6,12 @@ namespace UnityEngine
 {
     public class Collider : Component
     {
-        [SerializeField] bool m_Enabled = true;
-
-        public bool enabled
-        {
-            get => m_Enabled;
-            set => m_Enabled = value;
-        }
+        [field: SerializeField] public bool enabled { get; set; } = true;
     }
 
     public class MeshCollider : Collider
     {
-        [SerializeField] Mesh m_Mesh;
-
-        public Mesh sharedMesh
-        {
-            get => m_Mesh;
-            set => m_Mesh = value;
-        }
+        [field: SerializeField] public Mesh sharedMesh { get; set; }
     }
 
     public struct RaycastHit

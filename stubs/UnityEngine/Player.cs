@@ -235,14 +235,15 @@ namespace UnityEngine
                     break;
                 case "type":
                 {
-                    GameObject go = Resolve(First(rest, out string text), true);
-                    Usable<InputField>(go).text = text;
+                    InputField f = Usable<InputField>(Resolve(First(rest, out string text), true));
+                    Guarded(() => f.text = text);
                     break;
                 }
                 case "toggle":
                 {
-                    GameObject go = Resolve(First(rest, out string state), true);
-                    Usable<Toggle>(go).isOn = ParseBool(state);
+                    Toggle t = Usable<Toggle>(Resolve(First(rest, out string state), true));
+                    bool on = ParseChoice(state, "on", "off");
+                    Guarded(() => t.isOn = on);
                     break;
                 }
                 case "choose":
@@ -254,7 +255,7 @@ namespace UnityEngine
                     {
                         throw new ArgumentException("choice " + n + " out of range (" + d.options.Count + " options)");
                     }
-                    d.value = n;
+                    Guarded(() => d.value = n);
                     break;
                 }
                 case "call":
@@ -270,7 +271,7 @@ namespace UnityEngine
                     {
                         throw new ArgumentException("unknown key: " + keyName);
                     }
-                    Input.SetKey(key, ParseDown(state));
+                    Input.SetKey(key, ParseChoice(state, "down", "up"));
                     break;
                 }
                 case "scroll":
@@ -355,32 +356,15 @@ namespace UnityEngine
             return v;
         }
 
-        static bool ParseBool(string s)
+        // True for the first word, false for the second.
+        static bool ParseChoice(string s, string yes, string no)
         {
-            switch (s.Trim().ToLowerInvariant())
+            string w = s.Trim();
+            if (w != yes && w != no)
             {
-                case "on":
-                case "true":
-                    return true;
-                case "off":
-                case "false":
-                    return false;
-                default:
-                    throw new ArgumentException("expected on or off, not '" + s + "'");
+                throw new ArgumentException("expected " + yes + " or " + no + ", not '" + s + "'");
             }
-        }
-
-        static bool ParseDown(string s)
-        {
-            switch (s.Trim())
-            {
-                case "down":
-                    return true;
-                case "up":
-                    return false;
-                default:
-                    throw new ArgumentException("expected down or up, not '" + s + "'");
-            }
+            return w == yes;
         }
 
         static List<GameObject> Children(GameObject parent)
@@ -498,7 +482,7 @@ namespace UnityEngine
                     case Image i:
                         if (i.sprite != null)
                         {
-                            sb.Append(" [image ").Append(i.sprite.name).Append(']');
+                            sb.Append(i.sprite.name.Length > 0 ? " [image " + i.sprite.name + "]" : " [image]");
                         }
                         break;
                     case Button btn:
@@ -521,8 +505,8 @@ namespace UnityEngine
 
         static void Click(string path)
         {
-            GameObject go = Resolve(path, true);
-            Usable<Button>(go).onClick.Invoke();
+            Button b = Usable<Button>(Resolve(path, true));
+            Guarded(b.onClick.Invoke);
         }
 
         // A public method of a component (or of the GameObject) on the path, with no argument or one.
@@ -550,14 +534,7 @@ namespace UnityEngine
                     {
                         continue;
                     }
-                    try
-                    {
-                        mi.Invoke(target, values);
-                    }
-                    catch (TargetInvocationException e)
-                    {
-                        Debug.LogException(e.InnerException ?? e);
-                    }
+                    Guarded(() => mi.Invoke(target, values));
                     return;
                 }
             }
@@ -596,43 +573,49 @@ namespace UnityEngine
             GameObject go = Resolve(First(args, out string rest), true);
             string kind = First(rest, out string coords);
             float x = ParseFloat(First(coords, out string ys));
-            float y = ParseFloat(ys);
-            Vector2 pos = new Vector2(x, y);
+            Vector2 pos = new Vector2(x, ParseFloat(ys));
+            Component[] handlers = go.components.Where(c => kind == "down" ? c is IPointerDownHandler : kind == "drag" ? c is IDragHandler : kind == "up" && c is IPointerUpHandler).ToArray();
+            if (handlers.Length == 0)
+            {
+                throw new ArgumentException("no pointer " + kind + " handler on '" + go.name + "' (kinds: down, drag, up)");
+            }
             PointerEventData data = new PointerEventData { position = pos, delta = kind == "down" ? Vector2.zero : pos - pointerPos };
             pointerPos = pos;
             Input.SetMousePosition(pos);
-            int handled = 0;
-            switch (kind)
+            if (kind != "drag")
             {
-                case "down":
-                    Input.SetMouseButton(0, true);
-                    foreach (IPointerDownHandler h in go.components.OfType<IPointerDownHandler>().ToArray())
-                    {
-                        handled++;
-                        h.OnPointerDown(data);
-                    }
-                    break;
-                case "drag":
-                    foreach (IDragHandler h in go.components.OfType<IDragHandler>().ToArray())
-                    {
-                        handled++;
-                        h.OnDrag(data);
-                    }
-                    break;
-                case "up":
-                    Input.SetMouseButton(0, false);
-                    foreach (IPointerUpHandler h in go.components.OfType<IPointerUpHandler>().ToArray())
-                    {
-                        handled++;
-                        h.OnPointerUp(data);
-                    }
-                    break;
-                default:
-                    throw new ArgumentException("expected down, drag or up, not '" + kind + "'");
+                Input.SetMouseButton(0, kind == "down");
             }
-            if (handled == 0)
+            foreach (Component c in handlers)
             {
-                throw new ArgumentException("no pointer " + kind + " handler on '" + go.name + "'");
+                Guarded(() =>
+                {
+                    switch (kind)
+                    {
+                        case "down":
+                            ((IPointerDownHandler)c).OnPointerDown(data);
+                            break;
+                        case "drag":
+                            ((IDragHandler)c).OnDrag(data);
+                            break;
+                        default:
+                            ((IPointerUpHandler)c).OnPointerUp(data);
+                            break;
+                    }
+                });
+            }
+        }
+
+        // The app's code, called by a command: its exceptions are logged like Unity does, not taken as command errors.
+        static void Guarded(Action action)
+        {
+            try
+            {
+                action();
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e is TargetInvocationException t && t.InnerException != null ? t.InnerException : e);
             }
         }
 

@@ -306,37 +306,19 @@ namespace UnityEngine
 
     public class MeshFilter : Component
     {
-        [SerializeField] Mesh m_Mesh;
-
-        public Mesh sharedMesh
-        {
-            get => m_Mesh;
-            set => m_Mesh = value;
-        }
+        [field: SerializeField] public Mesh sharedMesh { get; set; }
     }
 
     public class Renderer : Component
     {
-        [SerializeField] bool m_Enabled = true;
-        [SerializeField] Material m_Material;
-
-        public bool enabled
-        {
-            get => m_Enabled;
-            set => m_Enabled = value;
-        }
-
-        public Material sharedMaterial
-        {
-            get => m_Material;
-            set => m_Material = value;
-        }
+        [field: SerializeField] public bool enabled { get; set; } = true;
+        [field: SerializeField] public Material sharedMaterial { get; set; }
 
         // Unity gives this renderer its own copy; here it is the shared material.
         public Material material
         {
-            get => m_Material;
-            set => m_Material = value;
+            get => sharedMaterial;
+            set => sharedMaterial = value;
         }
     }
 
@@ -346,51 +328,15 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        [SerializeField] float m_FieldOfView = 60f;
-        [SerializeField] bool m_Orthographic;
-        [SerializeField] float m_OrthographicSize = 5f;
-        [SerializeField] float m_NearClipPlane = 0.3f;
-        [SerializeField] CameraClearFlags m_ClearFlags = CameraClearFlags.Color;
-        [SerializeField] RenderTexture m_TargetTexture;
+        [field: SerializeField] public float fieldOfView { get; set; } = 60f;
+        [field: SerializeField] public bool orthographic { get; set; }
+        [field: SerializeField] public float orthographicSize { get; set; } = 5f;
+        [field: SerializeField] public float nearClipPlane { get; set; } = 0.3f;
+        [field: SerializeField] public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Color;
+        [field: SerializeField] public RenderTexture targetTexture { get; set; }
 
-        public float fieldOfView
-        {
-            get => m_FieldOfView;
-            set => m_FieldOfView = value;
-        }
-
-        public bool orthographic
-        {
-            get => m_Orthographic;
-            set => m_Orthographic = value;
-        }
-
-        public float orthographicSize
-        {
-            get => m_OrthographicSize;
-            set => m_OrthographicSize = value;
-        }
-
-        public float nearClipPlane
-        {
-            get => m_NearClipPlane;
-            set => m_NearClipPlane = value;
-        }
-
-        public CameraClearFlags clearFlags
-        {
-            get => m_ClearFlags;
-            set => m_ClearFlags = value;
-        }
-
-        public RenderTexture targetTexture
-        {
-            get => m_TargetTexture;
-            set => m_TargetTexture = value;
-        }
-
-        int PixelWidth => m_TargetTexture != null ? m_TargetTexture.width : Screen.width;
-        int PixelHeight => m_TargetTexture != null ? m_TargetTexture.height : Screen.height;
+        int PixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
+        int PixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
         public float aspect => PixelHeight > 0 ? (float)PixelWidth / PixelHeight : 1f;
 
         public void Render()
@@ -404,14 +350,14 @@ namespace UnityEngine
             float ny = 2f * pos.y / PixelHeight - 1f;
             Quaternion rot = transform.rotation;
             Vector3 eye = transform.position;
-            if (m_Orthographic)
+            if (orthographic)
             {
-                Vector3 local = new Vector3(nx * m_OrthographicSize * aspect, ny * m_OrthographicSize, m_NearClipPlane);
+                Vector3 local = new Vector3(nx * orthographicSize * aspect, ny * orthographicSize, nearClipPlane);
                 return new Ray(eye + rot * local, rot * Vector3.forward);
             }
-            float tan = (float)Math.Tan(m_FieldOfView * Math.PI / 360.0);
+            float tan = (float)Math.Tan(fieldOfView * Math.PI / 360.0);
             Vector3 dir = new Vector3(nx * tan * aspect, ny * tan, 1f);
-            return new Ray(eye + rot * (dir * m_NearClipPlane), rot * dir);
+            return new Ray(eye + rot * (dir * nearClipPlane), rot * dir);
         }
 
         // x, y in target pixels (origin bottom-left), z the depth along the view direction.
@@ -420,14 +366,14 @@ namespace UnityEngine
             Vector3 local = Quaternion.Inverse(transform.rotation) * (position - transform.position);
             float nx;
             float ny;
-            if (m_Orthographic)
+            if (orthographic)
             {
-                nx = local.x / (m_OrthographicSize * aspect);
-                ny = local.y / m_OrthographicSize;
+                nx = local.x / (orthographicSize * aspect);
+                ny = local.y / orthographicSize;
             }
             else
             {
-                float tan = (float)Math.Tan(m_FieldOfView * Math.PI / 360.0);
+                float tan = (float)Math.Tan(fieldOfView * Math.PI / 360.0);
                 nx = local.x / (local.z * tan * aspect);
                 ny = local.y / (local.z * tan);
             }

@@ -13,9 +13,6 @@ namespace UnityEngine
 
     public class Transform : Component, IEnumerable
     {
-        [SerializeField] Vector3 m_LocalPosition = Vector3.zero;
-        [SerializeField] Quaternion m_LocalRotation = Quaternion.identity;
-        [SerializeField] Vector3 m_LocalScale = Vector3.one;
         internal Transform parentTransform;
         internal readonly List<Transform> children = new List<Transform>();
 
@@ -72,7 +69,7 @@ namespace UnityEngine
                 position = pos;
                 rotation = rot;
                 Vector3 ps = p != null ? p.lossyScale : Vector3.one;
-                m_LocalScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
+                localScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
             }
             if (go.activeInHierarchy)
             {
@@ -131,44 +128,30 @@ namespace UnityEngine
             }
         }
 
-        public Vector3 localPosition
-        {
-            get => m_LocalPosition;
-            set => m_LocalPosition = value;
-        }
-
-        public Quaternion localRotation
-        {
-            get => m_LocalRotation;
-            set => m_LocalRotation = value;
-        }
-
-        public Vector3 localScale
-        {
-            get => m_LocalScale;
-            set => m_LocalScale = value;
-        }
+        [field: SerializeField] public Vector3 localPosition { get; set; } = Vector3.zero;
+        [field: SerializeField] public Quaternion localRotation { get; set; } = Quaternion.identity;
+        [field: SerializeField] public Vector3 localScale { get; set; } = Vector3.one;
 
         public Vector3 position
         {
-            get => parentTransform != null ? parentTransform.localToWorldMatrix.MultiplyPoint3x4(m_LocalPosition) : m_LocalPosition;
-            set => m_LocalPosition = parentTransform != null ? parentTransform.worldToLocalMatrix.MultiplyPoint3x4(value) : value;
+            get => parentTransform != null ? parentTransform.localToWorldMatrix.MultiplyPoint3x4(localPosition) : localPosition;
+            set => localPosition = parentTransform != null ? parentTransform.worldToLocalMatrix.MultiplyPoint3x4(value) : value;
         }
 
         public Quaternion rotation
         {
-            get => parentTransform != null ? parentTransform.rotation * m_LocalRotation : m_LocalRotation;
-            set => m_LocalRotation = parentTransform != null ? Quaternion.Inverse(parentTransform.rotation) * value : value;
+            get => parentTransform != null ? parentTransform.rotation * localRotation : localRotation;
+            set => localRotation = parentTransform != null ? Quaternion.Inverse(parentTransform.rotation) * value : value;
         }
 
         internal Vector3 lossyScale
         {
             get
             {
-                Vector3 s = m_LocalScale;
+                Vector3 s = localScale;
                 for (Transform t = parentTransform; t != null; t = t.parentTransform)
                 {
-                    s = new Vector3(s.x * t.m_LocalScale.x, s.y * t.m_LocalScale.y, s.z * t.m_LocalScale.z);
+                    s = new Vector3(s.x * t.localScale.x, s.y * t.localScale.y, s.z * t.localScale.z);
                 }
                 return s;
             }
@@ -188,7 +171,7 @@ namespace UnityEngine
         {
             get
             {
-                Matrix4x4 local = Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale);
+                Matrix4x4 local = Matrix4x4.TRS(localPosition, localRotation, localScale);
                 return parentTransform != null ? parentTransform.localToWorldMatrix * local : local;
             }
         }
@@ -207,7 +190,7 @@ namespace UnityEngine
             Quaternion q = Quaternion.Euler(eulers);
             if (relativeTo == Space.Self)
             {
-                m_LocalRotation = m_LocalRotation * q;
+                localRotation = localRotation * q;
             }
             else
             {
@@ -218,49 +201,19 @@ namespace UnityEngine
 
     public sealed class RectTransform : Transform
     {
-        [SerializeField] Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f);
-        [SerializeField] Vector2 m_AnchorMax = new Vector2(0.5f, 0.5f);
-        [SerializeField] Vector2 m_Pivot = new Vector2(0.5f, 0.5f);
-        [SerializeField] Vector2 m_SizeDelta = new Vector2(100, 100);
-        [SerializeField] Vector2 m_AnchoredPosition = Vector2.zero;
-
         internal RectTransform()
         {
         }
 
-        public Vector2 anchorMin
-        {
-            get => m_AnchorMin;
-            set => m_AnchorMin = value;
-        }
-
-        public Vector2 anchorMax
-        {
-            get => m_AnchorMax;
-            set => m_AnchorMax = value;
-        }
-
-        public Vector2 pivot
-        {
-            get => m_Pivot;
-            set => m_Pivot = value;
-        }
-
-        public Vector2 sizeDelta
-        {
-            get => m_SizeDelta;
-            set => m_SizeDelta = value;
-        }
-
-        public Vector2 anchoredPosition
-        {
-            get => m_AnchoredPosition;
-            set => m_AnchoredPosition = value;
-        }
+        [field: SerializeField] public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
+        [field: SerializeField] public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
+        [field: SerializeField] public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
+        [field: SerializeField] public Vector2 sizeDelta { get; set; } = new Vector2(100, 100);
+        [field: SerializeField] public Vector2 anchoredPosition { get; set; } = Vector2.zero;
 
         public Vector2 offsetMin
         {
-            get => m_AnchoredPosition - new Vector2(m_SizeDelta.x * m_Pivot.x, m_SizeDelta.y * m_Pivot.y);
+            get => anchoredPosition - new Vector2(sizeDelta.x * pivot.x, sizeDelta.y * pivot.y);
             set
             {
                 Vector2 max = offsetMax;
@@ -270,7 +223,7 @@ namespace UnityEngine
 
         public Vector2 offsetMax
         {
-            get => m_AnchoredPosition + new Vector2(m_SizeDelta.x * (1 - m_Pivot.x), m_SizeDelta.y * (1 - m_Pivot.y));
+            get => anchoredPosition + new Vector2(sizeDelta.x * (1 - pivot.x), sizeDelta.y * (1 - pivot.y));
             set
             {
                 Vector2 min = offsetMin;
@@ -280,11 +233,11 @@ namespace UnityEngine
 
         void SetOffsets(Vector2 min, Vector2 max)
         {
-            m_SizeDelta = max - min;
-            m_AnchoredPosition = min + new Vector2(m_SizeDelta.x * m_Pivot.x, m_SizeDelta.y * m_Pivot.y);
+            sizeDelta = max - min;
+            anchoredPosition = min + new Vector2(sizeDelta.x * pivot.x, sizeDelta.y * pivot.y);
         }
 
         // The size is sizeDelta (no layout against the parent), placed around the pivot.
-        public Rect rect => new Rect(-m_Pivot.x * m_SizeDelta.x, -m_Pivot.y * m_SizeDelta.y, m_SizeDelta.x, m_SizeDelta.y);
+        public Rect rect => new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
     }
 }

@@ -46,19 +46,12 @@ namespace UnityEngine.UI
 
     public class Graphic : MonoBehaviour
     {
-        [SerializeField] Color m_Color = new Color(1, 1, 1, 1);
-
-        public Color color
-        {
-            get => m_Color;
-            set => m_Color = value;
-        }
+        [field: SerializeField] public Color color { get; set; } = new Color(1, 1, 1, 1);
     }
 
     public class Text : Graphic
     {
         [SerializeField] string m_Text = "";
-        [SerializeField] TextAnchor m_Alignment = TextAnchor.UpperLeft;
 
         public string text
         {
@@ -66,33 +59,17 @@ namespace UnityEngine.UI
             set => m_Text = value ?? "";
         }
 
-        public TextAnchor alignment
-        {
-            get => m_Alignment;
-            set => m_Alignment = value;
-        }
+        [field: SerializeField] public TextAnchor alignment { get; set; } = TextAnchor.UpperLeft;
     }
 
     public class Image : Graphic
     {
-        [SerializeField] Sprite m_Sprite;
-
-        public Sprite sprite
-        {
-            get => m_Sprite;
-            set => m_Sprite = value;
-        }
+        [field: SerializeField] public Sprite sprite { get; set; }
     }
 
     public class RawImage : Graphic
     {
-        [SerializeField] Texture m_Texture;
-
-        public Texture texture
-        {
-            get => m_Texture;
-            set => m_Texture = value;
-        }
+        [field: SerializeField] public Texture texture { get; set; }
     }
 
     [Serializable]
@@ -109,20 +86,8 @@ namespace UnityEngine.UI
 
     public class Selectable : MonoBehaviour
     {
-        [SerializeField] bool m_Interactable = true;
-        [SerializeField] ColorBlock m_Colors;
-
-        public bool interactable
-        {
-            get => m_Interactable;
-            set => m_Interactable = value;
-        }
-
-        public ColorBlock colors
-        {
-            get => m_Colors;
-            set => m_Colors = value;
-        }
+        [field: SerializeField] public bool interactable { get; set; } = true;
+        [field: SerializeField] public ColorBlock colors { get; set; }
 
         // Gives this control the keyboard focus; there is no focus to show here.
         public virtual void Select()
@@ -137,13 +102,7 @@ namespace UnityEngine.UI
         {
         }
 
-        [SerializeField] ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
-
-        public ButtonClickedEvent onClick
-        {
-            get => m_OnClick;
-            set => m_OnClick = value;
-        }
+        [field: SerializeField] public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
     }
 
     public class Toggle : Selectable
@@ -187,20 +146,8 @@ namespace UnityEngine.UI
         [Serializable]
         public class OptionData
         {
-            [SerializeField] string m_Text;
-            [SerializeField] Sprite m_Image;
-
-            public string text
-            {
-                get => m_Text;
-                set => m_Text = value;
-            }
-
-            public Sprite image
-            {
-                get => m_Image;
-                set => m_Image = value;
-            }
+            [field: SerializeField] public string text { get; set; }
+            [field: SerializeField] public Sprite image { get; set; }
         }
 
         [Serializable]
@@ -208,15 +155,10 @@ namespace UnityEngine.UI
         {
         }
 
-        [SerializeField] List<OptionData> m_Options = new List<OptionData>();
         [SerializeField] int m_Value;
         public DropdownEvent onValueChanged = new DropdownEvent();
 
-        public List<OptionData> options
-        {
-            get => m_Options;
-            set => m_Options = value;
-        }
+        [field: SerializeField] public List<OptionData> options { get; set; } = new List<OptionData>();
 
         // Setting a new value (clamped to the options) invokes onValueChanged.
         public int value
@@ -224,7 +166,7 @@ namespace UnityEngine.UI
             get => m_Value;
             set
             {
-                int v = Math.Clamp(value, 0, Math.Max(0, m_Options.Count - 1));
+                int v = Math.Clamp(value, 0, Math.Max(0, options.Count - 1));
                 if (v != m_Value)
                 {
                     m_Value = v;
