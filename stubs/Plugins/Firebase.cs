@@ -90,7 +90,15 @@ namespace Firebase.Messaging
                 throw new ArgumentException("usage: push TITLE|BODY");
             }
             FirebaseNotification n = new FirebaseNotification { Title = args.Substring(0, bar), Body = args.Substring(bar + 1) };
-            MessageReceived?.Invoke(null, new MessageReceivedEventArgs(new FirebaseMessage { From = "firebase", Notification = n }));
+            MessageReceivedEventArgs e = new MessageReceivedEventArgs(new FirebaseMessage { From = "firebase", Notification = n });
+            // A handler of a destroyed object (a scene loaded since) is skipped: in the engine it would fail on the object.
+            foreach (EventHandler<MessageReceivedEventArgs> handler in MessageReceived?.GetInvocationList() ?? new Delegate[0])
+            {
+                if (!(handler.Target is UnityEngine.Object o) || o != null)
+                {
+                    handler(null, e);
+                }
+            }
             return null;
         }
     }

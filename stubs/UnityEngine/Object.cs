@@ -126,13 +126,15 @@ namespace UnityEngine
             }
         }
 
-        public T AddComponent<T>() where T : Component
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+
+        public Component AddComponent(Type type)
         {
-            if (typeof(Transform).IsAssignableFrom(typeof(T)))
+            if (typeof(Transform).IsAssignableFrom(type))
             {
-                return rectTransform as T;
+                return rectTransform;
             }
-            T c = (T)Activator.CreateInstance(typeof(T), true);
+            Component c = (Component)Activator.CreateInstance(type, true);
             c.go = this;
             components.Add(c);
             Cloner.FillSerializedFields(c, 0);

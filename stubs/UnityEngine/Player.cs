@@ -525,11 +525,12 @@ namespace UnityEngine
                 foreach (MethodInfo mi in target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public))
                 {
                     ParameterInfo[] ps = mi.GetParameters();
-                    if (mi.Name != method || mi.IsGenericMethod || ps.Length != (hasArg ? 1 : 0))
+                    bool defaulted = !hasArg && ps.Length == 1 && ps[0].IsOptional;
+                    if (mi.Name != method || mi.IsGenericMethod || ps.Length != (hasArg || defaulted ? 1 : 0))
                     {
                         continue;
                     }
-                    object[] values = new object[ps.Length];
+                    object[] values = defaulted ? new[] { ps[0].DefaultValue } : new object[ps.Length];
                     if (hasArg && !TryConvert(arg, ps[0].ParameterType, out values[0]))
                     {
                         continue;
