@@ -33,6 +33,9 @@ namespace UnityEngine
         // Where output outside commands goes (OpenURL and plug-in messages during frames). Tests may replace it.
         public static TextWriter Out { get; set; } = Console.Out;
 
+        // Whether the app quit (Application.Quit) or the `quit` command was given.
+        public static bool HasQuit => quit || Application.quitRequested;
+
         // More commands: name -> handler(arguments) giving the printed text. A handler throws ArgumentException
         // for wrong arguments. Runs on the main thread between frames.
         public static readonly Dictionary<string, Func<string, string>> Commands = new Dictionary<string, Func<string, string>>();

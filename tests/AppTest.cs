@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Xml.Serialization;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/**
+ * The shared fixture of the job tests: the service stand-in in-process on a free port, fresh data folders
+ * (the app's, the service's, and a home folder whose Desktop the file dialogs open), the scene built by the
+ * player's own AppScene, and the typed commands a person would give.
+ */
+public abstract class AppTest : IDisposable
+{
+    protected readonly string Root = Path.Combine(Path.GetTempPath(), "bimapp-tests", Guid.NewGuid().ToString("N"));
+    protected readonly BimService Service;
+    protected readonly List<string> Printed = new List<string>();
+    protected readonly StringWriter Output = new StringWriter();
+
+    protected AppTest()
+    {
+        Player.Reset();
+        Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
+        Directory.CreateDirectory(Desktop);
+        Service = new BimService(Path.Combine(Root, "server"));
+        Service.Printed += line => { lock (Printed) Printed.Add(line); };
+        Service.Start();
+        Player.Out = Output;
+    }
+
+    public void Dispose()
+    {
+        Player.Reset();
+        Service.Stop();
+        try { Directory.Delete(Root, true); } catch (IOException) { }
+    }
+
+    protected string Desktop => Path.Combine(Root, "home", "Desktop");
+
+    protected string Data(string file) => Path.Combine(AppContext.BaseDirectory, "data", file);
+
+    protected void StartApp(RuntimePlatform platform = RuntimePlatform.LinuxPlayer, SystemLanguage language = SystemLanguage.English)
+    {
+        AppScene.Start(Service.Url, Path.Combine(Root, "app"), platform, language);
+        Player.Frame();
+    }
+
+    /** A typed command; its output, which must not be an error. */
+    protected string Do(string command)
+    {
+        string output = Player.Execute(command);
+        Assert.DoesNotContain("error:", output);
+        return output;
+    }
+
+    protected string Show(string path) => Player.Execute("show " + path);
+
+    protected bool Shows(string path, string text) => Show(path).Contains(text);
+
+    protected void Until(Func<bool> condition, double seconds = 20)
+    {
+        Assert.True(Player.RunUntil(condition, seconds), "timed out");
+    }
+
+    protected void UntilShown(string path, string text) => Until(() => Shows(path, text));
+
+    protected bool Printed_(string text)
+    {
+        lock (Printed)
+            return Printed.Any(line => line.Contains(text));
+    }
+
+    /** Setup through the service itself, as another device would do it. */
+    protected T Post<T>(string action, object body, string email = null, string password = null, string project = null)
+    {
+        using HttpClient client = new HttpClient();
+        using MemoryStream xml = new MemoryStream();
+        new XmlSerializer(body.GetType()).Serialize(xml, body);
+        HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, Service.Url + "App/" + action) { Content = new ByteArrayContent(xml.ToArray()) };
+        if (email != null)
+        {
+            request.Headers.Add("X-User", email);
+            request.Headers.Add("X-Auth", AppData.ToSha256(password));
+        }
+        if (project != null)
+            request.Headers.Add("X-Project", project);
+        HttpResponseMessage response = client.Send(request);
+        Assert.True(response.IsSuccessStatusCode, action + ": " + response.StatusCode);
+        return (T)new XmlSerializer(typeof(T)).Deserialize(response.Content.ReadAsStream());
+    }
+
+    protected AppUser Register(string email, string password = "secret", string name = "Anna")
+    {
+        return Post<AppUser>("Register", new AppUser { EMail = email, PasswordHash = AppData.ToSha256(password), Name = name });
+    }
+
+    protected AppProject CreateProject(string email, string name, AppProjectType type = AppProjectType.Premium, string password = "secret")
+    {
+        return Post<AppProject>("CreateProject", new AppProject { Name = name, Type = type }, email, password);
+    }
+
+    /** Logs in through the start screen, as a person does, and waits for the projects page. */
+    protected void LogIn(string email, string password = "secret")
+    {
+        Do("type App/StartScreen/loginPanel_email " + email);
+        Do("type App/StartScreen/loginPanel_password " + password);
+        Do("call App OnLoginClick");
+        UntilShown("App/Body/ProjectsPage", "ProjectsPage/addButton");
+    }
+}
