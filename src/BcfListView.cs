@@ -104,8 +104,8 @@ public class BcfListView : MonoBehaviour
 
     void openTopic(BcfTopic topic)
     {
-        topicView.LoadTopic(_project, bcf, topic, false);
         topicView.gameObject.SetActive(true);
+        topicView.LoadTopic(_project, bcf, topic, false);
     }
 
     /**

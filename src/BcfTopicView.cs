@@ -215,6 +215,7 @@ public class BcfTopicView : MonoBehaviour
                 }
                 catch { }
         }
+        viewpoint.SetVisibilityExceptions(exceptions);
 
         Texture2D snapshot = new Texture2D(viewerCamera.targetTexture.width, viewerCamera.targetTexture.height, TextureFormat.RGB24, false);
         RenderTexture.active = viewerCamera.targetTexture;

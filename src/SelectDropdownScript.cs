@@ -30,7 +30,7 @@ public class SelectDropdownScript : MonoBehaviour
         foreach (string option in options)
         {
             Toggle toggle = Instantiate(optionPrefab, content).GetComponent<Toggle>();
-            toggle.GetComponentInChildren<Text>().text = option;
+            toggle.GetComponentInChildren<Text>(true).text = option;
             toggle.isOn = _selectedOptions.Contains(option);
             toggles.Add(toggle);
         }
