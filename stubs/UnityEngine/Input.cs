@@ -47,7 +47,7 @@ namespace UnityEngine
         public float altitude { get; internal set; }
     }
 
-    // Disabled by the user until a location is given (the `location` command or Input.SetLocation).
+    // Enabled on the device; once started it waits for a fix until a location is given (the `location` command or Input.SetLocation).
     public sealed class LocationService
     {
         internal bool enabled;
@@ -55,14 +55,14 @@ namespace UnityEngine
         internal LocationInfo data;
         internal LocationServiceStatus state = LocationServiceStatus.Stopped;
 
-        public bool isEnabledByUser => enabled;
+        public bool isEnabledByUser => true;
         public LocationServiceStatus status => state;
         public LocationInfo lastData => state == LocationServiceStatus.Running ? data : default;
 
         public void Start()
         {
             started = true;
-            state = enabled ? LocationServiceStatus.Running : LocationServiceStatus.Failed;
+            state = enabled ? LocationServiceStatus.Running : LocationServiceStatus.Initializing;
         }
     }
 
