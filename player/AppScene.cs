@@ -362,9 +362,10 @@ public static class AppScene
     }
 
     /**
-     * Gives each empty field of a script that holds a scene object its own child object of that type: a field whose
-     * name starts with the name of another such field goes into that one's object (topicPopup_title into topicPopup).
-     * Dialogs (FadePanel) start hidden; sprites are blank placeholders named after their field.
+     * Gives each empty field of a script that holds an engine object or a dialog its own child object of that type: a
+     * field whose name starts with the name of another such field (not a UI control) goes into that one's object
+     * (topicPopup_title into topicPopup). Dialogs (FadePanel) start hidden; sprites are blank placeholders named after
+     * their field.
      */
     static void Fill(Component script)
     {
@@ -376,6 +377,7 @@ public static class AppScene
                 continue;
 
             FieldInfo outer = fields.Where(f => f != field && field.Name.StartsWith(f.Name) && objectOf(f.GetValue(script)) != null
+                    && f.FieldType.Namespace != "UnityEngine.UI"
                     && (field.Name[f.Name.Length] == '_' || char.IsUpper(field.Name[f.Name.Length])))
                 .OrderByDescending(f => f.Name.Length).FirstOrDefault();
             Transform parent = outer == null ? script.transform : objectOf(outer.GetValue(script)).transform;
@@ -390,7 +392,7 @@ public static class AppScene
             }
             else if (type == typeof(GameObject))
                 field.SetValue(script, Obj(parent, name));
-            else if (typeof(Component).IsAssignableFrom(type))
+            else if (type.Assembly == typeof(Component).Assembly || typeof(FadePanel).IsAssignableFrom(type))
                 field.SetValue(script, Obj(parent, name, type, !typeof(FadePanel).IsAssignableFrom(type)));
         }
     }
