@@ -70,6 +70,7 @@ public static class AppScene
         bimApp.documentViewer = Obj(root, "DocumentViewer", false);
         bimApp.deleteAccountDialog = Obj(root, "DeleteAccountDialog", false);
         bimApp.rateApp = Obj<RateAppScript>(root, "RateApp", false);
+        Label(bimApp.rateApp.transform, "Text", "Do you like the app? Please rate it in the store.", "Gefällt Ihnen die App? Bitte bewerten Sie sie im Store.");
 
         bimApp.fileBrowser = Obj<FileBrowser>(root, "FileBrowser", false);
         bimApp.fileBrowser.prefab_FolderButton = ButtonPrefab("FolderButton", "Text");

@@ -202,10 +202,10 @@ public partial class BimService
             thread.Join(10000);
     }
 
-    /** Converts after about a second; only the latest upload of a project sets its status. */
+    /** Converts after about two seconds; only the latest upload of a project sets its status. */
     private void convert(string projectID, int number)
     {
-        if (stopping.WaitOne(1000))
+        if (stopping.WaitOne(2000))
             return;
         string work = Path.Combine(projectDir(projectID), "converting" + number);
         string source;
