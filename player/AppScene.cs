@@ -272,6 +272,7 @@ public static class AppScene
         Obj(page.rowPrefab.transform, "Rejected");
         foreach (string button in new[] { "ButtonEdit", "ButtonView", "ButtonDownload" })
             Obj<Button>(page.rowPrefab.transform, button);
+        page.listLabel = Txt(page.transform, "listLabel");
         Fill(page);
         return page;
     }

@@ -113,6 +113,7 @@ public class PageReport : PageScript
     {
         project = appProject;
         report = appReport;
+        initialized = true;
         AppProjectShare permissions = AppData.GetProjectPermissions(project);
 
         dialog_Worker_Qualification.options.Clear();
@@ -514,6 +515,7 @@ public class PageReport : PageScript
 
                     if (error == "CONNECTION_ERROR")
                     {
+                        AppData.GetOfflineCache(project.ID).Reports.Remove(report);
                         AppData.GetOfflineCache(project.ID).Reports.Add(report);
 
                         AppData.current.Save();

@@ -307,16 +307,16 @@ public class PageReports : PageScript
 
     private void showReportEditor(AppReport report)
     {
-        BimApp.current.reportPage.LoadReport(project, report);
         AppCanvas.current.FadePages(this, BimApp.current.reportPage);
+        BimApp.current.reportPage.LoadReport(project, report);
     }
 
     private void showReportViewer(AppReport report)
     {
 		AppData.ReloadAttachments(project.ID, attachments =>
 		{
-			BimApp.current.viewReportPage.LoadReport(project, report, attachments);
 			AppCanvas.current.FadePages(this, BimApp.current.viewReportPage);
+			BimApp.current.viewReportPage.LoadReport(project, report, attachments);
 		});
     }
 }

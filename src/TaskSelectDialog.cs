@@ -15,6 +15,7 @@ public class TaskSelectDialog : MonoBehaviour
     public void ShowDialog(AppProject project, Action<AppTask> _callback)
     {
         callback = _callback;
+        gameObject.SetActive(true);
 
         foreach (Transform child in content)
         {
@@ -27,8 +28,6 @@ public class TaskSelectDialog : MonoBehaviour
             button.GetComponentInChildren<Text>().text = string.Format("{0}: {1}", task.ID, task.Name);
             button.GetComponent<Button>().onClick.AddListener(() => select(task));
         }
-
-        gameObject.SetActive(true);
     }
 
     public void OnClick_Cancel()

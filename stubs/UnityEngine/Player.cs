@@ -490,6 +490,11 @@ namespace UnityEngine
                         break;
                     case Button btn:
                         sb.Append(btn.interactable ? " [button]" : " [button disabled]");
+                        Color back = btn.colors.normalColor;
+                        if (back.a > 0)
+                        {
+                            sb.Append($" [color #{(int)(back.r * 255):X2}{(int)(back.g * 255):X2}{(int)(back.b * 255):X2}]");
+                        }
                         break;
                 }
             }
