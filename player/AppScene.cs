@@ -285,9 +285,9 @@ public static class AppScene
         page.rejectionInfo = Txt(Obj(page.content, "Rejection").transform, "rejectionInfo");
         foreach (string button in new[] { "btn_new_worker", "btn_new_equipment", "btn_new_workPerformed", "btn_new_obstruction", "btn_new_specialEvent", "btn_new_workChange", "btn_new_Picture" })
             typeof(PageReport).GetField(button).SetValue(page, Obj<Button>(page.content, button).gameObject);
-        page.resourceRowPrefab = Row("ResourceRow", "Cell0", "Cell1", "Cell2", "Cell3");
-        page.commentRowPrefab = Row("CommentRow", "Cell");
-        page.pictureRowPrefab = Row("PictureRow");
+        page.resourceRowPrefab = Row("ResourceRow", true, "Cell0", "Cell1", "Cell2", "Cell3");
+        page.commentRowPrefab = Row("CommentRow", true, "Cell");
+        page.pictureRowPrefab = Row("PictureRow", true);
         Obj<Image>(page.pictureRowPrefab.transform, "Picture").transform.SetSiblingIndex(0);
         Fill(page);
         return page;
@@ -297,9 +297,9 @@ public static class AppScene
     {
         PageViewreport page = Obj<PageViewreport>(body, "ViewReportPage", false);
         page.titlePrefab = Obj<Text>(prefabs, "Title").gameObject;
-        page.row1Prefab = Row("Row1", "Cell0");
-        page.row2Prefab = Row("Row2", "Cell0", "Cell1");
-        page.row4Prefab = Row("Row4", "Cell0", "Cell1", "Cell2", "Cell3");
+        page.row1Prefab = Row("Row1", false, "Cell0");
+        page.row2Prefab = Row("Row2", false, "Cell0", "Cell1");
+        page.row4Prefab = Row("Row4", false, "Cell0", "Cell1", "Cell2", "Cell3");
         page.picPrefab = Obj(prefabs, "Picture");
         Obj<Image>(page.picPrefab.transform, "Image");
         SignaturesRowScript signatures = Obj<SignaturesRowScript>(prefabs, "Signatures");
@@ -309,13 +309,14 @@ public static class AppScene
         return page;
     }
 
-    // A row prefab: text cells, then a remove button.
-    static GameObject Row(string name, params string[] cells)
+    // A row prefab: text cells, then a remove button where the report editor removes rows.
+    static GameObject Row(string name, bool removable, params string[] cells)
     {
         GameObject row = Obj(prefabs, name);
         foreach (string cell in cells)
             Txt(row.transform, cell);
-        Obj<Button>(row.transform, "Remove");
+        if (removable)
+            Obj<Button>(row.transform, "Remove");
         return row;
     }
 
