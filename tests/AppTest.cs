@@ -78,20 +78,33 @@ public abstract class AppTest : IDisposable
     /** Setup through the service itself, as another device would do it. */
     protected T Post<T>(string action, object body, string email = null, string password = null, string project = null)
     {
-        using HttpClient client = new HttpClient();
         using MemoryStream xml = new MemoryStream();
         new XmlSerializer(body.GetType()).Serialize(xml, body);
-        HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, Service.Url + "App/" + action) { Content = new ByteArrayContent(xml.ToArray()) };
-        if (email != null)
-        {
-            request.Headers.Add("X-User", email);
-            request.Headers.Add("X-Auth", AppData.ToSha256(password));
-        }
-        if (project != null)
-            request.Headers.Add("X-Project", project);
-        HttpResponseMessage response = client.Send(request);
-        Assert.True(response.IsSuccessStatusCode, action + ": " + response.StatusCode);
+        HttpResponseMessage response = Send(action, xml.ToArray(), email, password, project);
         return (T)new XmlSerializer(typeof(T)).Deserialize(response.Content.ReadAsStream());
+    }
+
+    /** A raw request to the service (a file upload) with the user's log-in and further header pairs; it must succeed. */
+    protected HttpResponseMessage Send(string action, byte[] body, string email, string password, string project, params string[] headers)
+    {
+        HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, Service.Url + "App/" + action) { Content = new ByteArrayContent(body) };
+        if (email != null)
+            headers = headers.Concat(new[] { "X-User", email, "X-Auth", AppData.ToSha256(password) }).ToArray();
+        if (project != null)
+            headers = headers.Concat(new[] { "X-Project", project }).ToArray();
+        for (int i = 0; i < headers.Length; i += 2)
+            request.Headers.Add(headers[i], headers[i + 1]);
+        HttpResponseMessage response = new HttpClient().Send(request);
+        Assert.True(response.IsSuccessStatusCode, action + ": " + response.StatusCode);
+        return response;
+    }
+
+    /** tests/data/house.ifc uploaded by the project's owner (as FORMAT), and its conversion waited for when asked. */
+    protected void UploadModel(AppProject project, bool wait = true, string format = "ifc")
+    {
+        Send("UploadIfc", File.ReadAllBytes(Data("house.ifc")), project.OwnerEMail, "secret", project.ID, "X-Format", format);
+        if (wait)
+            Until(() => Post<AppProjectList>("Projects", new AppUser(), project.OwnerEMail, "secret").Projects.First(p => p.ID == project.ID).Status != AppProjectStatus.ConversionInProgress);
     }
 
     protected AppUser Register(string email, string password = "secret", string name = "Anna")

@@ -17,13 +17,7 @@ public class BcfTests : AppTest
     {
         Register("anna@example.com");
         AppProject project = CreateProject("anna@example.com", "House");
-        HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, Service.Url + "App/UploadIfc") { Content = new ByteArrayContent(File.ReadAllBytes(Data("house.ifc"))) };
-        request.Headers.Add("X-User", "anna@example.com");
-        request.Headers.Add("X-Auth", AppData.ToSha256("secret"));
-        request.Headers.Add("X-Project", project.ID);
-        request.Headers.Add("X-Format", "ifc");
-        Assert.True(new HttpClient().Send(request).IsSuccessStatusCode);
-        Until(() => Post<AppProjectList>("Projects", new AppUser(), "anna@example.com", "secret").Projects[0].Status == AppProjectStatus.Ready);
+        UploadModel(project);
         BCF bcf = new BCF();
         bcf.Topics.Add(new BcfTopic { ID = "t1", Title = "Crack", TopicType = "Error", TopicStatus = "Open", Priority = "High", Stage = "Design", ModifiedDate = new DateTime(2026, 1, 2) });
         bcf.Topics.Add(new BcfTopic { ID = "t2", Title = "Window", TopicType = "Info", TopicStatus = "Closed", Priority = "Low", Stage = "Construction", ModifiedDate = new DateTime(2026, 1, 1) });

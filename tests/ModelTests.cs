@@ -18,8 +18,7 @@ public class ModelTests : AppTest
     {
         Register("anna@example.com");
         project = CreateProject("anna@example.com", "House");
-        Upload("UploadIfc", File.ReadAllBytes(Data("house.ifc")), "X-Format", "ifc");
-        Until(() => Post<AppProjectList>("Projects", new AppUser(), "anna@example.com", "secret").Projects[0].Status == AppProjectStatus.Ready);
+        UploadModel(project);
         setup?.Invoke();
         StartApp();
         LogIn("anna@example.com");
@@ -28,17 +27,6 @@ public class ModelTests : AppTest
         Do("call App/Body/ProjectsPage OnClick_Project_Model");
         UntilShown(Page, "ProjectPage/title \"House\"");
         Do("wait 0.1");
-    }
-
-    /** Setup straight to the service: a file upload with its headers. */
-    void Upload(string action, byte[] body, params string[] headers)
-    {
-        using HttpClient client = new HttpClient();
-        HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, Service.Url + "App/" + action) { Content = new ByteArrayContent(body) };
-        headers = headers.Concat(new[] { "X-User", "anna@example.com", "X-Auth", AppData.ToSha256("secret"), "X-Project", project.ID }).ToArray();
-        for (int i = 0; i < headers.Length; i += 2)
-            request.Headers.Add(headers[i], headers[i + 1]);
-        Assert.True(client.Send(request).IsSuccessStatusCode);
     }
 
     /** A tap on the viewer; the node options after the app's delay. */
@@ -327,8 +315,8 @@ public class ModelTests : AppTest
         OpenModel(() =>
         {
             Post<Topic>("SaveTopic", new Topic { Name = "Crack", PosX = 5, PosY = 1 }, "anna@example.com", "secret", project.ID);
-            Upload("UploadPicture", new Texture2D(4, 4).EncodeToPNG(), "X-Filename", "site.png", "X-LocationType", "Model", "X-Location", "4;1;0");
-            Upload("UploadDocument", new byte[] { 37, 80, 68, 70 }, "X-Filename", "plan.pdf", "X-LocationType", "Model", "X-Location", "6;1;0");
+            Send("UploadPicture", new Texture2D(4, 4).EncodeToPNG(), "anna@example.com", "secret", project.ID, "X-Filename", "site.png", "X-LocationType", "Model", "X-Location", "4;1;0");
+            Send("UploadDocument", new byte[] { 37, 80, 68, 70 }, "anna@example.com", "secret", project.ID, "X-Filename", "plan.pdf", "X-LocationType", "Model", "X-Location", "6;1;0");
         });
         Until(() => Markers().Length == 3);
 

@@ -31,17 +31,9 @@ public class PhotosDocumentsTests : AppTest
     /** An upload from another device: UploadPicture or UploadDocument with its headers. */
     T Upload<T>(string file, byte[] data, DateTime date, string location = null)
     {
-        using HttpClient client = new HttpClient();
-        HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, Service.Url + "App/Upload" + typeof(T).Name.Substring(3)) { Content = new ByteArrayContent(data) };
-        request.Headers.Add("X-User", "anna@example.com");
-        request.Headers.Add("X-Auth", AppData.ToSha256("secret"));
-        request.Headers.Add("X-Project", project.ID);
-        request.Headers.Add("X-Filename", file);
-        request.Headers.Add("X-Description", "About " + file);
-        request.Headers.Add("X-Date", date.Ticks.ToString());
-        request.Headers.Add("X-LocationType", location == null ? "None" : "GeoCoordinates");
-        request.Headers.Add("X-Location", location ?? "0;0;0");
-        return (T)new XmlSerializer(typeof(T)).Deserialize(client.Send(request).Content.ReadAsStream());
+        HttpResponseMessage response = Send("Upload" + typeof(T).Name.Substring(3), data, "anna@example.com", "secret", project.ID, "X-Filename", file, "X-Description", "About " + file,
+            "X-Date", date.Ticks.ToString(), "X-LocationType", location == null ? "None" : "GeoCoordinates", "X-Location", location ?? "0;0;0");
+        return (T)new XmlSerializer(typeof(T)).Deserialize(response.Content.ReadAsStream());
     }
 
     AppAttachmentList Attachments() => Post<AppAttachmentList>("Attachments", new IDList(), "anna@example.com", "secret", project.ID);

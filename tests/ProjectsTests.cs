@@ -15,20 +15,6 @@ public class ProjectsTests : AppTest
     const string Button = Page + "/content/ProjectButton(Clone)";
     const string Popup = "App/ConfirmDialog";
 
-    /** Setup: another device uploads tests/data/house.ifc (as FORMAT); waits for the conversion when asked. */
-    void Upload(AppProject project, bool wait = true, string format = "ifc")
-    {
-        using HttpClient client = new HttpClient();
-        HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, Service.Url + "App/UploadIfc") { Content = new ByteArrayContent(File.ReadAllBytes(Data("house.ifc"))) };
-        request.Headers.Add("X-User", project.OwnerEMail);
-        request.Headers.Add("X-Auth", AppData.ToSha256("secret"));
-        request.Headers.Add("X-Project", project.ID);
-        request.Headers.Add("X-Format", format);
-        Assert.True(client.Send(request).IsSuccessStatusCode);
-        if (wait)
-            Until(() => Post<AppProjectList>("Projects", new AppUser(), project.OwnerEMail, "secret").Projects.First(p => p.ID == project.ID).Status != AppProjectStatus.ConversionInProgress);
-    }
-
     AppProjectShare Share(AppProject project, string email, Permission model = Permission.None, Permission photos = Permission.None)
     {
         return Post<AppProjectShare>("ShareProject", new AppProjectShare { ProjectID = project.ID, EMail = email, ModelPermission = model, PhotosPermission = photos }, project.OwnerEMail, "secret");
@@ -45,7 +31,7 @@ public class ProjectsTests : AppTest
         string file = Path.Combine(Root, "server", "projects", shed.ID, "project.xml");
         File.WriteAllText(file, Regex.Replace(File.ReadAllText(file), "<LicenseExpirationDate>\\d{4}", "<LicenseExpirationDate>2020"));
         StartApp();
-        Upload(house, false);
+        UploadModel(house, false);
         LogIn("anna@example.com");
         UntilShown(Page + "/content", "\"Shed\"");
         Assert.Equal(AppProjectStatus.ConversionInProgress, AppData.current.Projects[1].Status);
@@ -65,7 +51,7 @@ public class ProjectsTests : AppTest
         Register("anna@example.com");
         Register("ben@example.com", name: "Ben");
         AppProject house = CreateProject("anna@example.com", "House");
-        Upload(house, format: "sfbim");
+        UploadModel(house, format: "sfbim");
         Share(house, "ben@example.com", Permission.Read);
         StartApp();
         LogIn("ben@example.com");
@@ -147,7 +133,7 @@ public class ProjectsTests : AppTest
     public void J15_DownloadIfcThroughTheSaveDialog()
     {
         Register("anna@example.com");
-        Upload(CreateProject("anna@example.com", "My House"));
+        UploadModel(CreateProject("anna@example.com", "My House"));
         StartApp();
         LogIn("anna@example.com");
         UntilShown(Page + "/content", "\"My House\"");
@@ -165,7 +151,7 @@ public class ProjectsTests : AppTest
     {
         Register("anna@example.com");
         AppProject house = CreateProject("anna@example.com", "House");
-        Upload(house);
+        UploadModel(house);
         StartApp();
         LogIn("anna@example.com");
         UntilShown(Page + "/content", "\"House\"");

@@ -138,14 +138,7 @@ public class ReportsTests : AppTest
     public void J40_NewReportWithEveryPartIsSignedSavedEditedAndCachedOffline()
     {
         Setup();
-        using (HttpClient client = new HttpClient())
-        {
-            HttpRequestMessage upload = new HttpRequestMessage(HttpMethod.Post, Service.Url + "App/UploadIfc") { Content = new ByteArrayContent(File.ReadAllBytes(Data("house.ifc"))) };
-            foreach (var header in new[] { ("X-User", Anna), ("X-Auth", AppData.ToSha256("secret")), ("X-Project", project.ID), ("X-Format", "ifc") })
-                upload.Headers.Add(header.Item1, header.Item2);
-            Assert.True(client.Send(upload).IsSuccessStatusCode);
-        }
-        Until(() => Post<AppProjectList>("Projects", new AppUser(), Anna, "secret").Projects[0].Status == AppProjectStatus.Ready);
+        UploadModel(project);
         File.WriteAllBytes(Path.Combine(Desktop, "site.png"), new Texture2D(4, 4).EncodeToPNG());
         StartApp();
         LogIn(Ben);
