@@ -35,25 +35,13 @@ public partial class BimService
         return bcf;
     }
 
-    private static void replaceByID<T>(List<T> stored, IEnumerable<T> items) where T : Entity
-    {
-        foreach (var item in items)
-        {
-            int index = stored.FindIndex(s => s.ID == item.ID);
-            if (index >= 0)
-                stored[index] = item;
-            else
-                stored.Add(item);
-        }
-    }
-
     /** Merges topics, comments and viewpoints by ID; value lists sent replace the stored ones. */
     private void mergeBcf(AppProject project, BCF update, bool addMissingValues)
     {
         var bcf = loadBcf(project);
-        replaceByID(bcf.Topics, update.Topics);
-        replaceByID(bcf.Comments, update.Comments);
-        replaceByID(bcf.Viewpoints, update.Viewpoints);
+        replaceByID(bcf.Topics, update.Topics, e => e.ID);
+        replaceByID(bcf.Comments, update.Comments, e => e.ID);
+        replaceByID(bcf.Viewpoints, update.Viewpoints, e => e.ID);
         var lists = valueLists(bcf);
         var updates = valueLists(update);
         for (int i = 0; i < lists.Length; i++)

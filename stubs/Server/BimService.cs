@@ -364,4 +364,17 @@ public partial class BimService
         saveUser(user);
         return user;
     }
+
+    /** Stores each item in place of the one with its ID, or adds it. */
+    private static void replaceByID<T>(List<T> stored, IEnumerable<T> items, Func<T, string> id)
+    {
+        foreach (var item in items)
+        {
+            int index = stored.FindIndex(s => id(s) == id(item));
+            if (index >= 0)
+                stored[index] = item;
+            else
+                stored.Add(item);
+        }
+    }
 }

@@ -33,11 +33,7 @@ public partial class BimService
         if (string.IsNullOrEmpty(topic.CreatedBy))
             topic.CreatedBy = call.User.EMail;
         var list = loadTopics(call.Project);
-        int index = list.Topics.FindIndex(t => t.ID == topic.ID);
-        if (index >= 0)
-            list.Topics[index] = topic;
-        else
-            list.Topics.Add(topic);
+        replaceByID(list.Topics, new[] { topic }, t => t.ID);
         save(projectFile(call.Project, "topics.xml"), list);
         return topic;
     }
@@ -73,11 +69,7 @@ public partial class BimService
         if (string.IsNullOrEmpty(comment.CreatedBy))
             comment.CreatedBy = call.User.EMail;
         var list = loadComments(call.Project);
-        int index = list.TopicComments.FindIndex(c => c.ID == comment.ID);
-        if (index >= 0)
-            list.TopicComments[index] = comment;
-        else
-            list.TopicComments.Add(comment);
+        replaceByID(list.TopicComments, new[] { comment }, c => c.ID);
         save(projectFile(call.Project, "comments.xml"), list);
         return comment;
     }
