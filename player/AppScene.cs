@@ -52,6 +52,12 @@ public static class AppScene
         Txt(bimApp.startScreen.transform, "DebugInfo");
         Label(bimApp.startScreen.transform, "Title", "Construction site BIM", "Baustellen-BIM");
         bimApp.startScreen_registerPanel = Obj<FadePanel>(bimApp.startScreen.transform, "registerPanel", false);
+        bimApp.startScreen_registerPanel_inputsPanel = Obj(bimApp.startScreen_registerPanel.transform, "inputsPanel");
+        Transform inputs = bimApp.startScreen_registerPanel_inputsPanel.transform;
+        bimApp.startScreen_registerPanel_name = Obj<InputField>(inputs, "name");
+        bimApp.startScreen_registerPanel_email = Obj<InputField>(inputs, "email");
+        bimApp.startScreen_registerPanel_password = Obj<InputField>(inputs, "password");
+        bimApp.startScreen_registerPanel_password2 = Obj<InputField>(inputs, "password2");
         bimApp.startScreen_registerPanel_confirmationPanel = Obj(bimApp.startScreen_registerPanel.transform, "confirmationPanel", false);
         bimApp.startScreen_registerPanel_confirmationCode = Obj<InputField>(bimApp.startScreen_registerPanel_confirmationPanel.transform, "confirmationCode");
 

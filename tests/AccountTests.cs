@@ -52,16 +52,17 @@ public class AccountTests : AppTest
     {
         StartApp();
         Do("call App/StartScreen/registerPanel Show");
-        Do("type App/StartScreen/registerPanel/name Anna");
-        Do("type App/StartScreen/registerPanel/email Anna@Example.com");
-        Do("type App/StartScreen/registerPanel/password secret");
-        Do("type App/StartScreen/registerPanel/password2 other");
+        Do("type App/StartScreen/registerPanel/inputsPanel/name Anna");
+        Do("type App/StartScreen/registerPanel/inputsPanel/email Anna@Example.com");
+        Do("type App/StartScreen/registerPanel/inputsPanel/password secret");
+        Do("type App/StartScreen/registerPanel/inputsPanel/password2 other");
         Do("call App OnRegisterClick");
         Assert.Contains("Password was not repeated correctly.", Show("App/StartScreen/registerPanel/error"));
 
-        Do("type App/StartScreen/registerPanel/password2 secret");
+        Do("type App/StartScreen/registerPanel/inputsPanel/password2 secret");
         Do("call App OnRegisterNextClick");
         UntilShown("App/StartScreen/registerPanel", "confirmationPanel/confirmationCode");
+        Assert.DoesNotContain("inputsPanel", Show("App/StartScreen/registerPanel"));
         string code = Regex.Match(string.Join("\n", Printed), @"MAIL to anna@example.com: registration code (\d+)").Groups[1].Value;
         Do("type App/StartScreen/registerPanel/confirmationPanel/confirmationCode 1" + code);
         Do("call App OnRegisterClick");

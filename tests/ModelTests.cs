@@ -52,8 +52,6 @@ public class ModelTests : AppTest
 
     string[] Markers() => Show(Viewer).Split('\n').Where(l => l.Contains("/Topic") || l.Contains("/Attachment")).ToArray();
 
-    static Touch Finger(float x) => new Touch { position = new Vector2(x, 360) };
-
     [Fact]
     public void J21_DragRotatesShiftDragPansPinchAndWheelZoomPerspectiveAndShowAll()
     {
@@ -78,11 +76,11 @@ public class ModelTests : AppTest
         Do("wait 0.1");
         Assert.True(Moved(cam, at).z > 1);
         at = cam.position;
-        Input.SetTouches(Finger(600), Finger(700));
+        Do("touch 600 360 700 360");
         Player.Frame();
-        Input.SetTouches(Finger(550), Finger(750));
+        Do("touch 550 360 750 360");
         Player.Frame();
-        Input.SetTouches();
+        Do("touch none");
         Assert.True(Moved(cam, at).z > 10);
 
         Do("call " + Viewer + " TooglePerspective");

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's player: the frame loop and the host's typed commands (input and screen).
-// Commands: show, click, type, toggle, choose, call, pointer, key, scroll, location, pick, wait, quit, and those
+// Commands: show, click, type, toggle, choose, call, pointer, key, scroll, touch, location, pick, wait, quit, and those
 // that plug-in stand-ins add to Player.Commands (push). Paths: child names from a root object joined by '/';
 // NAME#N is the N-th child of that name, a bare number the N-th child (when no child has that name).
 using System;
@@ -279,6 +279,9 @@ namespace UnityEngine
                 }
                 case "scroll":
                     Input.SetScroll(ParseFloat(rest));
+                    break;
+                case "touch":
+                    Fingers(rest);
                     break;
                 case "location":
                 {
@@ -613,6 +616,30 @@ namespace UnityEngine
                     }
                 });
             }
+        }
+
+        // Two fingers held at those pixels from the next frame on (moved by the next touch), or lifted ("none").
+        static void Fingers(string args)
+        {
+            if (args == "none")
+            {
+                Input.SetTouches();
+                return;
+            }
+            string[] xy = args.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+            if (xy.Length != 4)
+            {
+                throw new ArgumentException("expected touch X1 Y1 X2 Y2 or touch none");
+            }
+            bool held = Input.touchCount == 2;
+            Touch[] fingers = new Touch[2];
+            for (int i = 0; i < 2; i++)
+            {
+                Vector2 pos = new Vector2(ParseFloat(xy[2 * i]), ParseFloat(xy[2 * i + 1]));
+                Vector2 last = held ? Input.GetTouch(i).position : pos;
+                fingers[i] = new Touch { fingerId = i, position = pos, deltaPosition = pos - last, phase = held ? TouchPhase.Moved : TouchPhase.Began };
+            }
+            Input.SetTouches(fingers);
         }
 
         // The app's code, called by a command: its exceptions are logged like Unity does, not taken as command errors.
