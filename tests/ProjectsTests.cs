@@ -20,6 +20,15 @@ public class ProjectsTests : AppTest
         return Post<AppProjectShare>("ShareProject", new AppProjectShare { ProjectID = project.ID, EMail = email, ModelPermission = model, PhotosPermission = photos }, project.OwnerEMail, "secret");
     }
 
+    /** The app started on the platform and logged in as the user, with the options of the project named NAME open. */
+    void OpenOptions(string name, string email = "anna@example.com", RuntimePlatform platform = RuntimePlatform.LinuxPlayer)
+    {
+        StartApp(platform);
+        LogIn(email);
+        UntilShown(Page + "/content", "\"" + name + "\"");
+        Do("click " + Button);
+    }
+
     [Fact]
     public void J11_ListShowsLicenceSharedAndStatusIconsAndRefreshesWhileConverting()
     {
@@ -53,10 +62,7 @@ public class ProjectsTests : AppTest
         AppProject house = CreateProject("anna@example.com", "House");
         UploadModel(house, format: "sfbim");
         Share(house, "ben@example.com", Permission.Read);
-        StartApp();
-        LogIn("ben@example.com");
-        UntilShown(Page + "/content", "\"House\"");
-        Do("click " + Button);
+        OpenOptions("House", "ben@example.com");
         string options = Show(Options);
         Assert.Contains("ModelStatus \"The model could not be converted\"", options);
         Assert.Contains("ModelIcon [image statusIcon_Error]", options);
@@ -71,10 +77,7 @@ public class ProjectsTests : AppTest
     {
         Register("anna@example.com");
         CreateProject("anna@example.com", "Shed", AppProjectType.Basic);
-        StartApp(RuntimePlatform.Android);
-        LogIn("anna@example.com");
-        UntilShown(Page + "/content", "\"Shed\"");
-        Do("click " + Button);
+        OpenOptions("Shed", "anna@example.com", RuntimePlatform.Android);
         Do("call " + Page + " OnClick_Project_ExtendLicense");
         Player.Frame();
         Assert.Contains("Panel_Basic/PurchaseButton \"Renew\"", Show(Page + "/newProjectWindow"));
@@ -107,10 +110,7 @@ public class ProjectsTests : AppTest
         string big = Path.Combine(Desktop, "big.ifc");
         using (FileStream stream = File.Create(big))
             stream.SetLength(100L << 20);
-        StartApp();
-        LogIn("anna@example.com");
-        UntilShown(Page + "/content", "\"Shed\"");
-        Do("click " + Button);
+        OpenOptions("Shed");
         Assert.Contains("ModelStatus \"No model uploaded\"", Show(Options));
         Do("call " + Page + " OnClick_Project_UploadIFC");
         Assert.Contains("*.ifc|*.sfbim", Show("App/FileBrowser/directoryText"));
@@ -134,10 +134,7 @@ public class ProjectsTests : AppTest
     {
         Register("anna@example.com");
         UploadModel(CreateProject("anna@example.com", "My House"));
-        StartApp();
-        LogIn("anna@example.com");
-        UntilShown(Page + "/content", "\"My House\"");
-        Do("click " + Button);
+        OpenOptions("My House");
         Do("call " + Page + " OnClick_Project_DownloadIFC");
         string name = "My_House" + DateTime.Now.ToString("_yyyy_MM_dd") + ".ifc";
         Assert.Contains("\"" + name + "\"", Show("App/FileBrowser/fileText"));
@@ -152,10 +149,7 @@ public class ProjectsTests : AppTest
         Register("anna@example.com");
         AppProject house = CreateProject("anna@example.com", "House");
         UploadModel(house);
-        StartApp();
-        LogIn("anna@example.com");
-        UntilShown(Page + "/content", "\"House\"");
-        Do("click " + Button);
+        OpenOptions("House");
         Do("call " + Page + " OnClick_Project_Model");
         UntilShown("App/Body/ProjectPage/title", "\"House\"");
         AppProject loaded = AppData.current.Projects[0];
@@ -175,10 +169,7 @@ public class ProjectsTests : AppTest
         Register("anna@example.com");
         Register("ben@example.com", name: "Ben");
         CreateProject("anna@example.com", "House");
-        StartApp();
-        LogIn("anna@example.com");
-        UntilShown(Page + "/content", "\"House\"");
-        Do("click " + Button);
+        OpenOptions("House");
         Do("call " + Page + " OnClick_Project_Share");
         string dialog = Page + "/shareProjectDialog/";
         Do("type " + dialog + "EMail ben@example.com");
@@ -207,10 +198,7 @@ public class ProjectsTests : AppTest
         Register("anna@example.com");
         Register("ben@example.com", name: "Ben");
         Share(CreateProject("anna@example.com", "House"), "ben@example.com", photos: Permission.Read);
-        StartApp();
-        LogIn("ben@example.com");
-        UntilShown(Page + "/content", "\"House\"");
-        Do("click " + Button);
+        OpenOptions("House", "ben@example.com");
         Do("call " + Page + " OnClick_Project_PhotosPDF");
         string name = "photos_" + DateTime.Now.ToString("yyyy_MM_dd") + ".pdf";
         UntilShown("App/FileBrowser/fileText", name);
