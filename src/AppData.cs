@@ -71,7 +71,7 @@ public class AppData
     public static AppProjectShare GetProjectPermissions(AppProject project)
     {
         string email = current.User.EMail.ToLower();
-        if (project.OwnerEMail == email)
+        if (string.Equals(project.OwnerEMail, email, StringComparison.OrdinalIgnoreCase))
         {
             return new AppProjectShare
             {

@@ -2,7 +2,8 @@ using System;
 using System.Collections.Generic;
 
 /**
- * A user of the service, identified by the e-mail and the SHA-256 hash of the password.
+ * A user of the service, identified by the e-mail and the SHA-256 hash of the password;
+ * on registration it carries the code that the service mailed.
  */
 [Serializable]
 public class AppUser
@@ -11,4 +12,5 @@ public class AppUser
     public string PasswordHash { get; set; }
     public string Name { get; set; }
     public List<string> MobileTokens { get; set; } = new List<string>();
+    public string RegistrationCode { get; set; }
 }

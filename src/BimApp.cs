@@ -257,7 +257,7 @@ public class BimApp : MonoBehaviour
         if(!string.IsNullOrEmpty(FIREBASE_TOKEN))
             user.MobileTokens.Add(FIREBASE_TOKEN);
 
-        string registrationCode = GetRegistrationCode(user.EMail);
+        user.RegistrationCode = startScreen_registerPanel_confirmationCode.text.Trim();
 
         if (string.IsNullOrEmpty(user.EMail) || string.IsNullOrEmpty(startScreen_registerPanel_password.text) || string.IsNullOrEmpty(user.Name))
         {
@@ -268,12 +268,6 @@ public class BimApp : MonoBehaviour
         if(startScreen_registerPanel_password.text != startScreen_registerPanel_password2.text)
         {
             startScreen_registerPanel_error.text = "Password was not repeated correctly.";
-            return;
-        }
-
-        if (startScreen_registerPanel_confirmationCode.text.Trim() != registrationCode)
-        {
-            startScreen_registerPanel_error.text = "Invalid registration code.";
             return;
         }
 
@@ -290,14 +284,14 @@ public class BimApp : MonoBehaviour
         {
             startScreen_Loader.SetActive(false);
             startScreen_registerPanel_error.text = error;
-        }, false);
+        }, true);
     }
 
     public void OnRegisterNextClick()
     {
         var user = new AppUser();
         user.EMail = startScreen_registerPanel_email.text.ToLower();
-        user.PasswordHash = GetRegistrationCode(user.EMail);
+        user.PasswordHash = AppData.ToSha256(startScreen_registerPanel_password.text);
         user.Name = startScreen_registerPanel_name.text;
         if (!string.IsNullOrEmpty(FIREBASE_TOKEN))
             user.MobileTokens.Add(FIREBASE_TOKEN);
@@ -400,12 +394,11 @@ public class BimApp : MonoBehaviour
 
         var usr = Uri.EscapeDataString(AppData.current.User.EMail);
         var key = ToDailyKey(AppData.current.User.PasswordHash);
-        string password = deleteAccountDialog_Password.text;
         deleteAccountDialog.SetActive(false);
         deleteAccountDialog_Password.text = "";
 
         OnClick_Logout();
-        Application.OpenURL(NetworkScript.BASE_LINKURL + $"User/DeleteAccountExec?auth_usr={usr}&auth_key={key}&password=" + Uri.EscapeDataString(password));
+        Application.OpenURL(NetworkScript.BASE_LINKURL + $"User/DeleteAccountExec?auth_usr={usr}&auth_key={key}");
     }
 
     public void OnClick_Help()
@@ -542,7 +535,8 @@ public class BimApp : MonoBehaviour
             { 
                 NativeFilePicker.ExportFile(tempFile, (success) =>
                 {
-                    AppCanvas.current.ShowInfoPopup("DOWNLOAD COMPLETED", document.Filename, null);
+                    if (success)
+                        AppCanvas.current.ShowInfoPopup("DOWNLOAD COMPLETED", document.Filename, null);
                 });
             }
             else
@@ -607,6 +601,6 @@ public class BimApp : MonoBehaviour
 
     public static string ToDailyKey(string value)
     {
-        return AppData.ToSha256(value + DateTime.Now.ToUniversalTime().Date.ToString("yyyy/MM/dd"));
+        return AppData.ToSha256(value + DateTime.Now.ToUniversalTime().Date.ToString("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture));
     }
 }

@@ -35,8 +35,11 @@ public class NetworkScript : MonoBehaviour
 	{
 		lock (methodsToInvoke)
 		{
-			foreach (var method in methodsToInvoke) method.Invoke();
-			methodsToInvoke.Clear();
+			foreach (var method in methodsToInvoke.ToArray())
+			{
+				methodsToInvoke.Remove(method);
+				method.Invoke();
+			}
 		}
 	}
 
@@ -137,7 +140,7 @@ public class NetworkScript : MonoBehaviour
 				var format = filepath.ToLower().EndsWith(".bin") ? filepath.Substring(0, filepath.Length - 4) : filepath;
 				format = Path.GetExtension(format).ToLower().Trim( new[] {'.'} );
 				request.Headers.Add("X-Format", format);
-				FileStream sr = new FileStream(filepath, FileMode.Open);
+				using FileStream sr = new FileStream(filepath, FileMode.Open);
 				request.ContentLength = sr.Length;
 				sr.CopyTo(request.GetRequestStream(), 1024);
 				var response = (HttpWebResponse)request.GetResponse();

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -66,7 +67,7 @@ public class AccountTests : AppTest
         string code = Regex.Match(string.Join("\n", Printed), @"MAIL to anna@example.com: registration code (\d+)").Groups[1].Value;
         Do("type App/StartScreen/registerPanel/confirmationPanel/confirmationCode 1" + code);
         Do("call App OnRegisterClick");
-        Assert.Contains("Invalid registration code.", Show("App/StartScreen/registerPanel/error"));
+        UntilShown("App/StartScreen/registerPanel/error", "Invalid registration code.");
 
         Do("type App/StartScreen/registerPanel/confirmationPanel/confirmationCode " + code);
         Do("call App OnRegisterClick");
@@ -109,10 +110,11 @@ public class AccountTests : AppTest
     {
         Register("anna@example.com");
         AppProject project = CreateProject("anna@example.com", "House");
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         StartApp();
         Assert.Contains("OPEN URL: " + Service.Url + "Home/ForgotPassword", Do("call App OnClick_ForgotPassword"));
         LogIn("anna@example.com");
-        string key = BimApp.ToDailyKey(AppData.ToSha256("secret"));
+        string key = AppData.ToSha256(AppData.ToSha256("secret") + DateTime.UtcNow.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture));
         Assert.Contains(Service.Url + "Home/Help", Do("call App OnClick_Help"));
         Assert.Contains(Service.Url + "Home/Privacy", Do("call App OnClick_Privacy"));
         Assert.Contains(Service.Url + "User/Account?auth_usr=anna%40example.com&auth_key=" + key, Do("call App OnClick_AccountSettings"));
@@ -139,7 +141,7 @@ public class AccountTests : AppTest
         Do("type App/DeleteAccountDialog/Password secret");
         string output = Do("call App OnClick_DeleteAccount_Confirm");
         Assert.Contains("OPEN URL: " + Service.Url + "User/DeleteAccountExec?auth_usr=anna%40example.com&auth_key=", output);
-        Assert.EndsWith("&password=secret", output.Trim());
+        Assert.DoesNotContain("secret", output);
         Player.Frame();
         Assert.Null(AppData.current.User);
         Assert.Contains("StartScreen/loginPanel_email", Show("App/StartScreen"));

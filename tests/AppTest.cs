@@ -107,9 +107,14 @@ public abstract class AppTest : IDisposable
             Until(() => Post<AppProjectList>("Projects", new AppUser(), project.OwnerEMail, "secret").Projects.First(p => p.ID == project.ID).Status != AppProjectStatus.ConversionInProgress);
     }
 
+    /** Registers with the code that the service mails. */
     protected AppUser Register(string email, string password = "secret", string name = "Anna")
     {
-        return Post<AppUser>("Register", new AppUser { EMail = email, PasswordHash = AppData.ToSha256(password), Name = name });
+        Post<AppUser>("RegistrationCode", new AppUser { EMail = email, Name = name });
+        string code;
+        lock (Printed)
+            code = Printed.Last(line => line.StartsWith("MAIL to " + email + ": registration code ")).Split(' ').Last();
+        return Post<AppUser>("Register", new AppUser { EMail = email, PasswordHash = AppData.ToSha256(password), Name = name, RegistrationCode = code });
     }
 
     protected AppProject CreateProject(string email, string name, AppProjectType type = AppProjectType.Premium, string password = "secret")

@@ -47,11 +47,22 @@ public class RulesTests : AppTest
     }
 
     [Fact]
+    public void ANetworkCallbackThatThrowsRunsOnce()
+    {
+        StartApp();
+        int calls = 0;
+        NetworkScript.current.SendRequest<AppUser>("Login", new AppUser(), null, error => { calls++; throw new InvalidOperationException(error); });
+        Until(() => calls > 0);
+        Player.Frame();
+        Assert.Equal(1, calls);
+    }
+
+    [Fact]
     public void PermissionsOfOwnerSharedUserAndStranger()
     {
         Player.Configure(Root);
         AppData.Load();
-        AppProject project = new AppProject { ID = "p1", OwnerEMail = "anna@example.com" };
+        AppProject project = new AppProject { ID = "p1", OwnerEMail = "Anna@Example.com" };
         project.Shares.Add(new AppProjectShare { EMail = "ben@example.com", PhotosPermission = Permission.Read, UserRole = Role.Contractor });
 
         AppData.current.User = new AppUser { EMail = "Anna@Example.com" };

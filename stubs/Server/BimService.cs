@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Xml.Serialization;
@@ -266,6 +267,9 @@ public partial class BimService
 
     private string usersFile => Path.Combine(dataDir, "users.xml");
 
+    /** The registration codes mailed and not used yet: e-mail and code. */
+    private string codesFile => Path.Combine(dataDir, "codes.xml");
+
     private string projectDir(string id) => Path.Combine(dataDir, "projects", id);
 
     private string projectFile(AppProject project, string name) => Path.Combine(projectDir(project.ID), name);
@@ -348,8 +352,13 @@ public partial class BimService
         var request = call.Read<AppUser>();
         if (string.IsNullOrWhiteSpace(request.EMail))
             throw new ServiceException(400, "Bad Request: e-mail missing");
-        print($"MAIL to {request.EMail}: registration code {request.PasswordHash}");
-        return request;
+        var codes = load<List<AppUser>>(codesFile);
+        codes.RemoveAll(c => sameMail(c.EMail, request.EMail));
+        var pending = new AppUser { EMail = request.EMail.Trim(), RegistrationCode = RandomNumberGenerator.GetInt32(100000, 1000000).ToString() };
+        codes.Add(pending);
+        save(codesFile, codes);
+        print($"MAIL to {request.EMail}: registration code {pending.RegistrationCode}");
+        return new AppUser { EMail = pending.EMail, Name = request.Name };
     }
 
     private object register(Call call)
@@ -359,6 +368,11 @@ public partial class BimService
             throw new ServiceException(400, "Bad Request: e-mail or password missing");
         if (findUser(request.EMail) != null)
             throw new ServiceException(409, "Conflict: e-mail already registered");
+        var codes = load<List<AppUser>>(codesFile);
+        if (!codes.Any(c => sameMail(c.EMail, request.EMail) && c.RegistrationCode == request.RegistrationCode?.Trim()))
+            throw new ServiceException(403, "Invalid registration code");
+        codes.RemoveAll(c => sameMail(c.EMail, request.EMail));
+        save(codesFile, codes);
         var user = new AppUser { EMail = request.EMail.Trim(), PasswordHash = request.PasswordHash, Name = request.Name };
         joinTokens(user, request);
         saveUser(user);
