@@ -181,6 +181,7 @@ public class ModelScript : MonoBehaviour
 
         Mesh mesh = new Mesh
         {
+            indexFormat = vertices.Length > 65535 ? UnityEngine.Rendering.IndexFormat.UInt32 : UnityEngine.Rendering.IndexFormat.UInt16,
             vertices = vertices,
             normals = normals,
             triangles = triangles

@@ -204,7 +204,7 @@ public class ModelViewer : UIMobileInput, IDragHandler, IPointerUpHandler, IPoin
                                 }
                             , 0.25f));
                 }
-                else
+                else if (mode == ModelViewerSelectionMode.Hide)
                 {
                     var instances = bimModel.GetProductInstances(int.Parse(hit.collider.gameObject.name));
                     foreach (GameObject go in instances)

@@ -879,6 +879,7 @@ public class PageProject : PageScript
         },
         (string error) =>
         {
+            AppCanvas.current.ShowInfoPopup("ERROR", error, null);
         });
     }
 
@@ -1058,7 +1059,7 @@ public class PageProject : PageScript
 
         public static Dictionary<string, int> ExtractIdTable(string filepath)
         {
-            FileStream fs = new FileStream(filepath, FileMode.Open);
+            using FileStream fs = new FileStream(filepath, FileMode.Open);
             Dictionary<string, int> dict = new Dictionary<string, int>();
 
             while (fs.Position < fs.Length - 1)

@@ -102,6 +102,7 @@ public class BcfTests : AppTest
         Assert.Equal("Seen on site", saved.Topics[0].Description);
         Assert.Equal("Please check", saved.Comments.Single().Comment);
         Assert.Contains(project.GetProductIdTable().First(e => e.Value == int.Parse(hidden)).Key, saved.Viewpoints.Single().VisibilityExceptions);
+        new FileStream(Path.Combine(project.GetFolder(), "data.bin"), FileMode.Open, FileAccess.Read, FileShare.None).Dispose();
 
         Do("call " + Bcf + " OnClick_AddTopic");
         Do("type " + Topic + "/input_Title Door missing");

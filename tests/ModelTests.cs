@@ -155,6 +155,8 @@ public class ModelTests : AppTest
         Do("call " + Viewer + " ShowAll");
 
         Do("call " + Viewer + " EnableClipMode");
+        Tap(765, 420);
+        Assert.Equal("59 67 80 94 107", Products());
         Drag(765, 420, 865, 420);
         Transform clip = BimApp.current.projectPage.viewer.clipPlane;
         Assert.Contains("World/ClipPlane", Show("World"));

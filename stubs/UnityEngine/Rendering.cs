@@ -17,6 +17,12 @@ namespace UnityEngine.Rendering
     {
         None = 2
     }
+
+    public enum IndexFormat
+    {
+        UInt16,
+        UInt32
+    }
 }
 
 namespace UnityEngine
@@ -276,6 +282,8 @@ namespace UnityEngine
     public class Mesh : Object
     {
         Vector3[] verts = new Vector3[0];
+
+        public Rendering.IndexFormat indexFormat { get; set; }
         internal Vector3 boundsMin;
         internal Vector3 boundsMax;
 
