@@ -87,6 +87,9 @@ public static class AppScene
         Fill(bimApp.photoDialog);
         bimApp.signatureDialog = Obj<SignatureDialog>(root, "SignatureDialog", false);
         Fill(bimApp.signatureDialog);
+        RectTransform signatureArea = bimApp.signatureDialog.signatureImage.GetComponent<RectTransform>();
+        signatureArea.sizeDelta = new Vector2(400, 200);
+        signatureArea.position = screenSize / 2;
         bimApp.taskSelectDialog = Obj<TaskSelectDialog>(root, "TaskSelectDialog", false);
         bimApp.taskSelectDialog.taskButtonPrefab = ButtonPrefab("TaskButton", "Text");
         Fill(bimApp.taskSelectDialog);

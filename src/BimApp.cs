@@ -350,6 +350,8 @@ public class BimApp : MonoBehaviour
             photosPage.OnProjectClosed();
         if (documentsPage.gameObject.activeSelf)
             documentsPage.OnProjectClosed();
+        if (reportsPage.gameObject.activeSelf)
+            reportsPage.OnProjectClosed();
         Application.Quit();
     }
 

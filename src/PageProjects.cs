@@ -278,7 +278,7 @@ public class PageProjects : PageScript
                 File.Delete(schFile);
             }
 
-            ZipFile zip = new ZipFile(zipFile);
+            using ZipFile zip = new ZipFile(zipFile);
             zip.ExtractAll(project.GetFolder(),ExtractExistingFileAction.OverwriteSilently);
             zip.Dispose();
 

@@ -338,8 +338,13 @@ public class PageReport : PageScript
 
             newItem.Qualification = (Qualification)int.Parse(dialog_Worker_Qualification.options[dialog_Worker_Qualification.value].text.Split(new char[]{':'})[0]);
             newItem.Company = dialog_Worker_Company.text;
-            newItem.Count = int.Parse(dialog_Worker_Count.text);
-            newItem.Hours = float.Parse(dialog_Worker_Hours.text);
+            if (!int.TryParse(dialog_Worker_Count.text, out int count) || !float.TryParse(dialog_Worker_Hours.text, out float hours))
+            {
+                AppCanvas.current.ShowInfoPopup("ERROR", "Count and hours must be numbers.");
+                return;
+            }
+            newItem.Count = count;
+            newItem.Hours = hours;
 
             addWorkerToUI(newItem);
             report.Workers.Add(newItem);
@@ -364,8 +369,13 @@ public class PageReport : PageScript
 
             newItem.Name = dialog_Equipment_Name.text;
             newItem.Company = dialog_Equipment_Company.text;
-            newItem.Count = int.Parse(dialog_Equipment_Count.text);
-            newItem.Hours = float.Parse(dialog_Equipment_Hours.text);
+            if (!int.TryParse(dialog_Equipment_Count.text, out int count) || !float.TryParse(dialog_Equipment_Hours.text, out float hours))
+            {
+                AppCanvas.current.ShowInfoPopup("ERROR", "Count and hours must be numbers.");
+                return;
+            }
+            newItem.Count = count;
+            newItem.Hours = hours;
 
             addEquipmentToUI(newItem);
             report.Equipment.Add(newItem);
@@ -479,6 +489,12 @@ public class PageReport : PageScript
 
     public void Click_Save()
     {
+        if (!int.TryParse(input_minTemp.text, out int minTemp) || !int.TryParse(input_maxTemp.text, out int maxTemp))
+        {
+            AppCanvas.current.ShowInfoPopup("ERROR", "Temperature must be a whole number.");
+            return;
+        }
+
         //sign report to make it valid
         BimApp.current.signatureDialog.ShowDialog((signature) =>
         {
@@ -492,8 +508,8 @@ public class PageReport : PageScript
             report.WeatherSnow = toggle_snow.isOn;
             report.WeatherSunny = toggle_sunny.isOn;
             report.WeatherWind = toggle_wind.isOn;
-            report.WeatherTemperatureMin = int.Parse(input_minTemp.text);
-            report.WeatherTemperatureMax = int.Parse(input_maxTemp.text);
+            report.WeatherTemperatureMin = minTemp;
+            report.WeatherTemperatureMax = maxTemp;
             report.StatusBy = null;
             report.Status = AppReportStatus.Open;
             report.StatusDate = System.DateTime.Now;
@@ -508,6 +524,7 @@ public class PageReport : PageScript
             NetworkScript.current.SendRequest<AppReport>(project.ID, "SaveReport", report, (AppReport result) =>
                 {
                     AppCanvas.current.FadePages(this, BimApp.current.reportsPage, true);
+                    BimApp.current.reportsPage.OnProjectAddedContent();
                     BimApp.current.reportsPage.ReloadReports();
                 }, (string error) =>
                 {

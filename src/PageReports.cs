@@ -43,6 +43,11 @@ public class PageReports : PageScript
         }
     }
 
+    public void OnProjectAddedContent()
+    {
+        hasNewContent = true;
+    }
+
     void Start()
     {
         calendar.DateSelected.RemoveAllListeners();
@@ -264,7 +269,8 @@ public class PageReports : PageScript
             {
                 NativeFilePicker.ExportFile(tempFile, (success) => 
                 {
-                    AppCanvas.current.ShowInfoPopup("DOWNLOAD COMPLETED", filename);
+                    if (success)
+                        AppCanvas.current.ShowInfoPopup("DOWNLOAD COMPLETED", filename);
                 });
             }
             else

@@ -244,7 +244,8 @@ public class PageViewreport : PageScript
             {
                 NativeFilePicker.ExportFile(tempFile, (success) =>
                 {
-                    AppCanvas.current.ShowInfoPopup("DOWNLOAD COMPLETED", filename);
+                    if (success)
+                        AppCanvas.current.ShowInfoPopup("DOWNLOAD COMPLETED", filename);
                 });
             }
             else

@@ -69,6 +69,8 @@ public class SignatureDialog : MonoBehaviour, IPointerDownHandler, IDragHandler
 
     private Vector2 toPixel(Vector2 screenPos)
     {
-        return new Vector2(screenPos.x / Screen.width * texture.width, screenPos.y / Screen.height * texture.height);
+        RectTransform rectTr = signatureImage.GetComponent<RectTransform>();
+        Vector2 local = rectTr.worldToLocalMatrix.MultiplyPoint(screenPos);
+        return new Vector2((local.x - rectTr.rect.x) / rectTr.rect.width * texture.width, (local.y - rectTr.rect.y) / rectTr.rect.height * texture.height);
     }
 }

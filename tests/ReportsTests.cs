@@ -33,11 +33,12 @@ public class ReportsTests : AppTest
 
     static string Png => Convert.ToBase64String(new Texture2D(4, 4).EncodeToPNG());
 
+    /** Sign() starts its stroke at pixel 100, 50 of the signature. */
     static bool Drawn(string signature)
     {
         Texture2D texture = new Texture2D(2, 2);
         texture.LoadImage(Convert.FromBase64String(signature));
-        return texture.GetPixels().Any(p => p.r < 0.5f);
+        return texture.GetPixels()[50 * texture.width + 100].r < 0.5f;
     }
 
     void LogInAgain(string email)
@@ -68,8 +69,8 @@ public class ReportsTests : AppTest
 
     void Sign()
     {
-        Do("pointer App/SignatureDialog down 100 100");
-        Do("pointer App/SignatureDialog drag 300 150");
+        Do("pointer App/SignatureDialog down 540 310");
+        Do("pointer App/SignatureDialog drag 740 410");
         Do("call App/SignatureDialog OnClick_OK");
     }
 
@@ -154,12 +155,18 @@ public class ReportsTests : AppTest
         Do("call " + Report + " Click_New_Worker");
         Assert.Contains("out of range (7 options)", Player.Execute("choose " + Report + "/dialog_Worker/Qualification 7"));
         Do("choose " + Report + "/dialog_Worker/Qualification 2");
+        Do("click " + Report + "/dialog_Worker/Apply");
+        Assert.Contains("\"Count and hours must be numbers.\"", Show("App/ConfirmDialog"));
+        Do("call App OnConfirm");
+        UntilShown("App/ConfirmDialog", "[inactive]");
         Do("type " + Report + "/dialog_Worker/Company Bau GmbH");
         Do("type " + Report + "/dialog_Worker/Count 3");
         Do("type " + Report + "/dialog_Worker/Hours 8");
         Do("click " + Report + "/dialog_Worker/Apply");
         Do("call " + Report + " Click_New_Equipment");
         Do("type " + Report + "/dialog_Equipment/Name Crane");
+        Do("click " + Report + "/dialog_Equipment/Apply");
+        Assert.Contains("\"Count and hours must be numbers.\"", Show("App/ConfirmDialog"));
         Do("type " + Report + "/dialog_Equipment/Count 1");
         Do("type " + Report + "/dialog_Equipment/Hours 6.5");
         Do("click " + Report + "/dialog_Equipment/Apply");
@@ -183,10 +190,15 @@ public class ReportsTests : AppTest
         Do("click App/Body/PhotosPage/listView/list/PhotoCell(Clone)");
         Assert.Contains("PictureRow(Clone)/Picture [image]", Show(Report + "/content"));
         Do("type " + Report + "/input_recipients boss@example.com; office@example.com");
+        Do("type " + Report + "/input_minTemp ");
+        Do("call " + Report + " Click_Save");
+        Assert.Contains("\"Temperature must be a whole number.\"", Show("App/ConfirmDialog"));
+        Do("type " + Report + "/input_minTemp -2");
         SaveSigned();
         AppReport saved = Stored(1);
         Assert.Equal(Qualification.Foreman, saved.Workers.Single().Qualification);
         Assert.Equal(6.5f, saved.Equipment.Single().Hours);
+        Assert.Equal(-2, saved.WeatherTemperatureMin);
         Assert.Equal("T1", saved.Activities.Single().TaskID);
         Assert.Empty(saved.Obstructions);
         Assert.Equal("Visit of the client", saved.SpecialEvents.Single());
@@ -198,6 +210,9 @@ public class ReportsTests : AppTest
         Comment("Click_New_WorkChange", "Extra door");
         SaveSigned();
         Assert.Contains("Extra door", Stored(1).WorkChanges);
+        Do("call " + Reports + " BackClick");
+        Until(() => Printed_("PUSH to anna@example.com"));
+        OpenReports();
 
         Service.Stop();
         Do("click " + TodayCell());
