@@ -87,6 +87,7 @@ public static class AppScene
         Fill(bimApp.photoDialog);
         bimApp.signatureDialog = Obj<SignatureDialog>(root, "SignatureDialog", false);
         Fill(bimApp.signatureDialog);
+        // the signature is drawn on a 400 x 200 area in the middle of the screen
         RectTransform signatureArea = bimApp.signatureDialog.signatureImage.GetComponent<RectTransform>();
         signatureArea.sizeDelta = new Vector2(400, 200);
         signatureArea.position = screenSize / 2;
