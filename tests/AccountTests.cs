@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -64,7 +63,7 @@ public class AccountTests : AppTest
         Do("call App OnRegisterNextClick");
         UntilShown("App/StartScreen/registerPanel", "confirmationPanel/confirmationCode");
         Assert.DoesNotContain("inputsPanel", Show("App/StartScreen/registerPanel"));
-        string code = Regex.Match(string.Join("\n", Printed), @"MAIL to anna@example.com: registration code (\d+)").Groups[1].Value;
+        string code = MailedCode("anna@example.com");
         Do("type App/StartScreen/registerPanel/confirmationPanel/confirmationCode 1" + code);
         Do("call App OnRegisterClick");
         UntilShown("App/StartScreen/registerPanel/error", "Invalid registration code.");

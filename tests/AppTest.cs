@@ -107,14 +107,18 @@ public abstract class AppTest : IDisposable
             Until(() => Post<AppProjectList>("Projects", new AppUser(), project.OwnerEMail, "secret").Projects.First(p => p.ID == project.ID).Status != AppProjectStatus.ConversionInProgress);
     }
 
+    /** The registration code that the service mailed last to that e-mail. */
+    protected string MailedCode(string email)
+    {
+        lock (Printed)
+            return Printed.Last(line => line.StartsWith("MAIL to " + email + ": registration code ")).Split(' ').Last();
+    }
+
     /** Registers with the code that the service mails. */
     protected AppUser Register(string email, string password = "secret", string name = "Anna")
     {
         Post<AppUser>("RegistrationCode", new AppUser { EMail = email, Name = name });
-        string code;
-        lock (Printed)
-            code = Printed.Last(line => line.StartsWith("MAIL to " + email + ": registration code ")).Split(' ').Last();
-        return Post<AppUser>("Register", new AppUser { EMail = email, PasswordHash = AppData.ToSha256(password), Name = name, RegistrationCode = code });
+        return Post<AppUser>("Register", new AppUser { EMail = email, PasswordHash = AppData.ToSha256(password), Name = name, RegistrationCode = MailedCode(email) });
     }
 
     protected AppProject CreateProject(string email, string name, AppProjectType type = AppProjectType.Premium, string password = "secret")

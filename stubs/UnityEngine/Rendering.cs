@@ -282,10 +282,10 @@ namespace UnityEngine
     public class Mesh : Object
     {
         Vector3[] verts = new Vector3[0];
-
-        public Rendering.IndexFormat indexFormat { get; set; }
         internal Vector3 boundsMin;
         internal Vector3 boundsMax;
+
+        public Rendering.IndexFormat indexFormat { get; set; }
 
         public Vector3[] vertices
         {
