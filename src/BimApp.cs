@@ -178,6 +178,12 @@ public class BimApp : MonoBehaviour
         Firebase.Messaging.FirebaseMessaging.MessageReceived += OnMessageReceived;
     }
 
+    void OnDestroy()
+    {
+        Firebase.Messaging.FirebaseMessaging.TokenReceived -= OnTokenReceived;
+        Firebase.Messaging.FirebaseMessaging.MessageReceived -= OnMessageReceived;
+    }
+
     public void OnTokenReceived(object sender, TokenReceivedEventArgs token)
     {
         Debug.Log("Received Registration Token: " + token.Token);
@@ -428,6 +434,7 @@ public class BimApp : MonoBehaviour
         }, (error) =>
         {
             loader.SetActive(false);
+            AppCanvas.current.ShowInfoPopup("ERROR", error, null);
         }, false);
     }
 

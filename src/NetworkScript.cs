@@ -72,7 +72,7 @@ public class NetworkScript : MonoBehaviour
 				requestMemoryStream.Dispose();
 				request.ContentLength = data.Length;
 				request.GetRequestStream().Write(data, 0, data.Length);
-				var response = (HttpWebResponse)request.GetResponse();
+				using var response = (HttpWebResponse)request.GetResponse();
 				if (response.StatusCode != HttpStatusCode.OK)
 				{
 					string error = response.StatusDescription;
@@ -203,7 +203,7 @@ public class NetworkScript : MonoBehaviour
 				request.Headers.Add("X-Date", date.Ticks.ToString());
 				request.ContentLength = data.Length;
 				request.GetRequestStream().Write(data, 0, data.Length);
-				var response = (HttpWebResponse)request.GetResponse();
+				using var response = (HttpWebResponse)request.GetResponse();
 				Debug.Log("HTTP-STATUS: " + response.StatusCode);
 				if (response.StatusCode != HttpStatusCode.OK)
 				{
@@ -265,7 +265,7 @@ public class NetworkScript : MonoBehaviour
 				request.Headers.Add("X-Date", date.Ticks.ToString());
 				request.ContentLength = data.Length;
 				request.GetRequestStream().Write(data, 0, data.Length);
-				var response = (HttpWebResponse)request.GetResponse();
+				using var response = (HttpWebResponse)request.GetResponse();
 				Debug.Log("HTTP-STATUS: " + response.StatusCode);
 				if (response.StatusCode != HttpStatusCode.OK)
 				{
@@ -323,7 +323,7 @@ public class NetworkScript : MonoBehaviour
 				var data = Encoding.UTF8.GetBytes(projectID);
 				request.ContentLength = data.Length;
 				request.GetRequestStream().Write(data, 0, data.Length);
-				var response = (HttpWebResponse)request.GetResponse();
+				using var response = (HttpWebResponse)request.GetResponse();
 				Debug.Log("HTTP-STATUS: " + response.StatusCode);
 				if (response.StatusCode != HttpStatusCode.OK)
 				{
@@ -338,7 +338,7 @@ public class NetworkScript : MonoBehaviour
 					}
 					return;
 				}
-				var fs = new FileStream(filepath, FileMode.Create);
+				using var fs = new FileStream(filepath, FileMode.Create);
 				response.GetResponseStream().CopyTo(fs);
 				fs.Flush();
 				fs.Close();
@@ -380,7 +380,7 @@ public class NetworkScript : MonoBehaviour
 				var data = Encoding.UTF8.GetBytes(projectID);
 				request.ContentLength = data.Length;
 				request.GetRequestStream().Write(data, 0, data.Length);
-				var response = (HttpWebResponse)request.GetResponse();
+				using var response = (HttpWebResponse)request.GetResponse();
 				Debug.Log("HTTP-STATUS: " + response.StatusCode);
 				if (response.StatusCode != HttpStatusCode.OK)
 				{
@@ -395,7 +395,7 @@ public class NetworkScript : MonoBehaviour
 					}
 					return;
 				}
-				var fs = new FileStream(filepath, FileMode.Create);
+				using var fs = new FileStream(filepath, FileMode.Create);
 				response.GetResponseStream().CopyTo(fs);
 				fs.Flush();
 				fs.Close();
@@ -438,7 +438,7 @@ public class NetworkScript : MonoBehaviour
 				var data = Encoding.UTF8.GetBytes(projectID);
 				request.ContentLength = data.Length;
 				request.GetRequestStream().Write(data, 0, data.Length);
-				var response = (HttpWebResponse)request.GetResponse();
+				using var response = (HttpWebResponse)request.GetResponse();
 				Debug.Log("HTTP-STATUS: " + response.StatusCode);
 				if (response.StatusCode != HttpStatusCode.OK)
 				{
@@ -453,7 +453,7 @@ public class NetworkScript : MonoBehaviour
 					}
 					return;
 				}
-				var fs = new FileStream(filepath, FileMode.Create);
+				using var fs = new FileStream(filepath, FileMode.Create);
 				response.GetResponseStream().CopyTo(fs);
 				fs.Flush();
 				fs.Close();
@@ -496,7 +496,7 @@ public class NetworkScript : MonoBehaviour
 				var data = Encoding.UTF8.GetBytes(projectID);
 				request.ContentLength = data.Length;
 				request.GetRequestStream().Write(data, 0, data.Length);
-				var response = (HttpWebResponse)request.GetResponse();
+				using var response = (HttpWebResponse)request.GetResponse();
 				Debug.Log("HTTP-STATUS: " + response.StatusCode);
 				if (response.StatusCode != HttpStatusCode.OK)
 				{
@@ -511,7 +511,7 @@ public class NetworkScript : MonoBehaviour
 					}
 					return;
 				}
-				var fs = new FileStream(filepath, FileMode.Create);
+				using var fs = new FileStream(filepath, FileMode.Create);
 				response.GetResponseStream().CopyTo(fs);
 				fs.Flush();
 				fs.Close();

@@ -144,6 +144,7 @@ public class PageReport : PageScript
                 addQualificationOption(q);
             }
         }
+        dialog_Worker_Qualification.value = 0;
 
         resetView();
 

@@ -27,7 +27,8 @@ public class SignatureDialog : MonoBehaviour, IPointerDownHandler, IDragHandler
 
     public void OnClick_Clear()
     {
-        texture = new Texture2D(400, 200);
+        if (texture == null)
+            texture = new Texture2D(400, 200);
         Color[] pixels = new Color[texture.width * texture.height];
         for (int i = 0; i < pixels.Length; i++)
             pixels[i] = Color.white;

@@ -91,13 +91,14 @@ namespace Firebase.Messaging
             }
             FirebaseNotification n = new FirebaseNotification { Title = args.Substring(0, bar), Body = args.Substring(bar + 1) };
             MessageReceivedEventArgs e = new MessageReceivedEventArgs(new FirebaseMessage { From = "firebase", Notification = n });
-            // A handler of a destroyed object (a scene loaded since) is skipped: in the engine it would fail on the object.
+            // A handler of a destroyed object (a scene loaded since) fails on the object, as in the engine.
             foreach (EventHandler<MessageReceivedEventArgs> handler in MessageReceived?.GetInvocationList() ?? new Delegate[0])
             {
-                if (!(handler.Target is UnityEngine.Object o) || o != null)
+                if (handler.Target is UnityEngine.Object o && o == null)
                 {
-                    handler(null, e);
+                    throw new InvalidOperationException("message handler of a destroyed " + o.GetType().Name);
                 }
+                handler(null, e);
             }
             return null;
         }

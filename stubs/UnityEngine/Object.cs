@@ -323,12 +323,12 @@ namespace UnityEngine
         internal static readonly List<Object> destroyQueue = new List<Object>();
         static readonly Dictionary<Type, MethodInfo[]> messages = new Dictionary<Type, MethodInfo[]>();
 
-        // Awake, Start, Update (each may be null), found like Unity does: private or public, also on base classes.
+        // Awake, Start, Update, OnDestroy (each may be null), found like Unity does: private or public, also on base classes.
         static MethodInfo[] Messages(Type type)
         {
             if (!messages.TryGetValue(type, out MethodInfo[] m))
             {
-                m = new MethodInfo[] { Find(type, "Awake"), Find(type, "Start"), Find(type, "Update") };
+                m = new MethodInfo[] { Find(type, "Awake"), Find(type, "Start"), Find(type, "Update"), Find(type, "OnDestroy") };
                 messages[type] = m;
             }
             return m;
@@ -488,6 +488,7 @@ namespace UnityEngine
             }
             else if (obj is Component c && !(c is Transform))
             {
+                Destroyed(c);
                 c.destroyed = true;
                 c.go.components.Remove(c);
             }
@@ -502,11 +503,21 @@ namespace UnityEngine
             go.destroyed = true;
             foreach (Component c in go.components)
             {
+                Destroyed(c);
                 c.destroyed = true;
             }
             foreach (Transform child in go.transform.children)
             {
                 MarkDestroyed(child.go);
+            }
+        }
+
+        // OnDestroy for a behaviour that had its Awake.
+        static void Destroyed(Component c)
+        {
+            if (c is MonoBehaviour mb && mb.awoken && !mb.destroyed && Messages(mb.GetType())[3] != null)
+            {
+                Call(mb, Messages(mb.GetType())[3]);
             }
         }
 
