@@ -515,9 +515,13 @@ namespace UnityEngine
         // OnDestroy for a behaviour that had its Awake.
         static void Destroyed(Component c)
         {
-            if (c is MonoBehaviour mb && mb.awoken && !mb.destroyed && Messages(mb.GetType())[3] != null)
+            if (c is MonoBehaviour mb && mb.awoken && !mb.destroyed)
             {
-                Call(mb, Messages(mb.GetType())[3]);
+                MethodInfo onDestroy = Messages(mb.GetType())[3];
+                if (onDestroy != null)
+                {
+                    Call(mb, onDestroy);
+                }
             }
         }
 
