@@ -34,7 +34,7 @@ public class AppProject
     /**
      * Returns the version of the downloaded model, DateTime.MinValue when none was downloaded.
      */
-    public DateTime DonwloadedVersion()
+    public DateTime DownloadedVersion()
     {
         string file = Path.Combine(GetFolder(), "project.version");
         if (!File.Exists(file))

@@ -153,9 +153,9 @@ public class BcfViewpoint : Entity
         return result;
     }
 
-    public void SetVisibilityExceptions(List<string> exeptionIfcGuids)
+    public void SetVisibilityExceptions(List<string> exceptionIfcGuids)
     {
-        VisibilityExceptions = string.Join(",", exeptionIfcGuids);
+        VisibilityExceptions = string.Join(",", exceptionIfcGuids);
     }
 }
 #endregion

@@ -244,9 +244,9 @@ public class PageProjects : PageScript
 
         if (project.Status == AppProjectStatus.Ready)
         {
-            if (project.DonwloadedVersion() < project.LastUpdate)
+            if (project.DownloadedVersion() < project.LastUpdate)
             {
-                donwloadModel(project);
+                downloadModel(project);
             }
             else
             {
@@ -260,7 +260,7 @@ public class PageProjects : PageScript
     }
 
    
-    private void donwloadModel(AppProject project)
+    private void downloadModel(AppProject project)
     {
         BimApp.current.loader.SetActive(true);        
         string zipFile = Path.Combine(project.GetFolder(),"project.zip");
@@ -639,7 +639,7 @@ public class PageProjects : PageScript
         {
             projectOptions_ModelStatus.text = LocalizedStrings.current.ModelButton.ToString();
             projectOptions_ModelIcon.sprite = statusIcon_Ready;
-            if (_selectedProject.DonwloadedVersion() < _selectedProject.LastUpdate)
+            if (_selectedProject.DownloadedVersion() < _selectedProject.LastUpdate)
             {
                 projectOptions_ModelIcon.sprite = statusIcon_Download;
             }
