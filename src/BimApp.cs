@@ -421,12 +421,12 @@ public class BimApp : MonoBehaviour
 
     public void OnClick_SendFeedback()
     {
-        var order = new AppDocumentContent();
-        order.ID = $"{AppData.current.User.EMail} ({AppData.current.User.Name})";
-        order.Content = System.Text.Encoding.UTF8.GetBytes(feedbackInput.text);
+        var feedback = new AppDocumentContent();
+        feedback.ID = $"{AppData.current.User.EMail} ({AppData.current.User.Name})";
+        feedback.Content = System.Text.Encoding.UTF8.GetBytes(feedbackInput.text);
 
         loader.SetActive(true);
-        network.SendRequest<AppDocumentContent>("SendFeedback", order, (result) =>
+        network.SendRequest<AppDocumentContent>("SendFeedback", feedback, (result) =>
         {
             loader.SetActive(false);
             feedbackInput.transform.parent.gameObject.SetActive(false);

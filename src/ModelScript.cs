@@ -200,13 +200,11 @@ public class ModelScript : MonoBehaviour
 
         if (color.a < 1)
         {
-            var mat_opaque = new Material(shader_transparent) { color = color };
-            return mat_opaque;
+            return new Material(shader_transparent) { color = color };
         }
         else
         {
-            var mat_opaque = new Material(shader_opaque) { color = color };
-            return mat_opaque;
+            return new Material(shader_opaque) { color = color };
         }
     }
 
@@ -301,24 +299,24 @@ public class ModelScript : MonoBehaviour
 
     public static int readBigEndianInt(Stream stream)
     {
-        byte[] num = new byte[4];
-        stream.Read(num, 0, num.Length);
+        byte[] bytes = new byte[4];
+        stream.Read(bytes, 0, bytes.Length);
 
         if (BitConverter.IsLittleEndian)
-            num = num.Reverse().ToArray();
+            bytes = bytes.Reverse().ToArray();
 
-        return BitConverter.ToInt32(num, 0);
+        return BitConverter.ToInt32(bytes, 0);
     }
 
     public static long readBigEndianLong(Stream stream)
     {
-        byte[] num = new byte[8];
-        stream.Read(num, 0, num.Length);
+        byte[] bytes = new byte[8];
+        stream.Read(bytes, 0, bytes.Length);
 
         if (BitConverter.IsLittleEndian)
-            num = num.Reverse().ToArray();
+            bytes = bytes.Reverse().ToArray();
 
-        return BitConverter.ToInt64(num, 0);
+        return BitConverter.ToInt64(bytes, 0);
     }
 
     static int readBigEndianCount(Stream stream, int elementSize)
@@ -331,8 +329,8 @@ public class ModelScript : MonoBehaviour
 
     public static string readBigEndianString(Stream stream)
     {
-        int num = readBigEndianCount(stream, 1);
-        byte[] utf = new byte[num];
+        int length = readBigEndianCount(stream, 1);
+        byte[] utf = new byte[length];
 
         stream.Read(utf, 0, utf.Length);
 

@@ -140,13 +140,13 @@ public class NetworkScript : MonoBehaviour
 				var format = filepath.ToLower().EndsWith(".bin") ? filepath.Substring(0, filepath.Length - 4) : filepath;
 				format = Path.GetExtension(format).ToLower().Trim( new[] {'.'} );
 				request.Headers.Add("X-Format", format);
-				using FileStream sr = new FileStream(filepath, FileMode.Open);
-				request.ContentLength = sr.Length;
-				sr.CopyTo(request.GetRequestStream(), 1024);
+				using FileStream fs = new FileStream(filepath, FileMode.Open);
+				request.ContentLength = fs.Length;
+				fs.CopyTo(request.GetRequestStream(), 1024);
 				var response = (HttpWebResponse)request.GetResponse();
 				Debug.Log("HTTP-STATUS: " + response.StatusCode);
-				sr.Close();
-				sr.Dispose();
+				fs.Close();
+				fs.Dispose();
 				if (response.StatusCode != HttpStatusCode.OK)
 				{
 					string error = response.StatusDescription;

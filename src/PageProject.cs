@@ -773,18 +773,18 @@ public class PageProject : PageScript
                     
                     if (error == "CONNECTION_ERROR")
                     {
-                        AppDocument pic = new AppDocument();
-                        pic.ID = "tmp_" + Guid.NewGuid();
-                        pic.Description = description;
-                        pic.LocationType = DocumentLocationType.Model;
-                        pic.PosX = _pointerPos.x;
-                        pic.PosY = _pointerPos.y;
-                        pic.PosZ = _pointerPos.z;
-                        pic.Filename = filename;
-                        pic.CreatedDate = DateTime.Now;
+                        AppDocument document = new AppDocument();
+                        document.ID = "tmp_" + Guid.NewGuid();
+                        document.Description = description;
+                        document.LocationType = DocumentLocationType.Model;
+                        document.PosX = _pointerPos.x;
+                        document.PosY = _pointerPos.y;
+                        document.PosZ = _pointerPos.z;
+                        document.Filename = filename;
+                        document.CreatedDate = DateTime.Now;
 
-                        AppData.CacheDocumentContent(project.ID, pic.ID, file);
-                        AppData.GetOfflineCache(project.ID).Documents.Add(pic);
+                        AppData.CacheDocumentContent(project.ID, document.ID, file);
+                        AppData.GetOfflineCache(project.ID).Documents.Add(document);
                         AppData.current.Save();
 
                         ReloadAttachments();

@@ -117,29 +117,29 @@ public class PageReports : PageScript
             if (projectPermissions.UserRole != Role.OwnerOrSupervision && info.CreatedBy != AppData.current.User.EMail) continue;
             if (status != null && info.Status != status.Value) continue;
 
-            var gameObject = Instantiate(rowPrefab, list);
+            var row = Instantiate(rowPrefab, list);
             if (info.Number == 0)
             {
-                gameObject.transform.Find("Text").GetComponent<Text>().text = string.Format("NEW - {0}", info.Date.ToLongDateString());
+                row.transform.Find("Text").GetComponent<Text>().text = string.Format("NEW - {0}", info.Date.ToLongDateString());
             }
             else
             { 
-                gameObject.transform.Find("Text").GetComponent<Text>().text = string.Format("#{0} - {1}", info.Number, info.Date.ToLongDateString());
+                row.transform.Find("Text").GetComponent<Text>().text = string.Format("#{0} - {1}", info.Number, info.Date.ToLongDateString());
             }
-            gameObject.transform.Find("Description").GetComponent<Text>().text = string.Format("{0}, {1}", info.CreatedDate.ToShortDateString(), info.CreatedBy);
-            gameObject.transform.Find("Signed").gameObject.SetActive(info.Status == AppReportStatus.Confirmed);
-            gameObject.transform.Find("Rejected").gameObject.SetActive(info.Status == AppReportStatus.Rejected);
+            row.transform.Find("Description").GetComponent<Text>().text = string.Format("{0}, {1}", info.CreatedDate.ToShortDateString(), info.CreatedBy);
+            row.transform.Find("Signed").gameObject.SetActive(info.Status == AppReportStatus.Confirmed);
+            row.transform.Find("Rejected").gameObject.SetActive(info.Status == AppReportStatus.Rejected);
             if (info.CreatedBy == AppData.current.User.EMail)
             {
-                gameObject.transform.Find("ButtonEdit").GetComponent<Button>().onClick.AddListener(() => editReport(info));
+                row.transform.Find("ButtonEdit").GetComponent<Button>().onClick.AddListener(() => editReport(info));
             }
             else
             {
-                gameObject.transform.Find("ButtonEdit").gameObject.SetActive(false);
+                row.transform.Find("ButtonEdit").gameObject.SetActive(false);
             }
-            gameObject.transform.Find("ButtonView").GetComponent<Button>().onClick.AddListener(() => viewReport(info));
-            gameObject.transform.Find("ButtonDownload").GetComponent<Button>().onClick.AddListener(() => downloadReport(info));
-            gameObject.transform.Find("Signed").gameObject.SetActive(info.Status == AppReportStatus.Confirmed);
+            row.transform.Find("ButtonView").GetComponent<Button>().onClick.AddListener(() => viewReport(info));
+            row.transform.Find("ButtonDownload").GetComponent<Button>().onClick.AddListener(() => downloadReport(info));
+            row.transform.Find("Signed").gameObject.SetActive(info.Status == AppReportStatus.Confirmed);
         }
 
         if (status != null)
