@@ -231,7 +231,7 @@ public class BcfTopicView : MonoBehaviour
     {
         ModelViewer modelViewer = BimApp.current.projectPage.viewer;
         ModelScript modelScript = modelViewer.bimModel;
-        Component viewerCamera = modelViewer.viewerCamera;
+        var viewerCamera = modelViewer.viewerCamera;
 
         Vector3 pos = new Vector3((float)viewpoint.CameraViewPoint_X, (float)viewpoint.CameraViewPoint_Y, (float)viewpoint.CameraViewPoint_Z);
         Vector3 dir = new Vector3((float)viewpoint.CameraDirection_X, (float)viewpoint.CameraDirection_Y, (float)viewpoint.CameraDirection_Z);

@@ -48,8 +48,7 @@ public class FileBrowser : MonoBehaviour
         string[] subdirectoryEntries = Directory.GetDirectories(dir);
         foreach (string folderPath in subdirectoryEntries)
         {
-            GameObject folderButtonObject;
-            folderButtonObject = Instantiate(prefab_FolderButton, content);
+            GameObject folderButtonObject = Instantiate(prefab_FolderButton, content);
 
             folderButtonObject.GetComponentInChildren<Text>().text = Path.GetFileName(folderPath);
             folderButtonObject.GetComponentInChildren<Button>().onClick.AddListener(() => loadDirectory(folderPath));
@@ -78,8 +77,7 @@ public class FileBrowser : MonoBehaviour
 
         foreach (string filePath in files)
         {
-            GameObject fileButtonObject;
-            fileButtonObject = Instantiate(prefab_FileButton, content);
+            GameObject fileButtonObject = Instantiate(prefab_FileButton, content);
 
             fileButtonObject.GetComponentInChildren<Text>().text = Path.GetFileName(filePath);
             if (!isSaveFileDialog)

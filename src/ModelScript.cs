@@ -179,15 +179,13 @@ public class ModelScript : MonoBehaviour
             triangles[i] = readBigEndianInt(stream);
         }
 
-        Mesh mesh = new Mesh
+        return new Mesh
         {
             indexFormat = vertices.Length > 65535 ? UnityEngine.Rendering.IndexFormat.UInt32 : UnityEngine.Rendering.IndexFormat.UInt16,
             vertices = vertices,
             normals = normals,
             triangles = triangles
         };
-
-        return mesh;
     }
 
     Material loadBinaryMaterial(Stream stream)

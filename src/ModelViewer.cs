@@ -40,7 +40,7 @@ public class ModelViewer : UIMobileInput, IDragHandler, IPointerUpHandler, IPoin
 
     Vector3 _moveCenter = Vector3.zero;
     Vector3 _moveNormal = Vector3.zero;
-    Vector2 _downPoint = Vector3.zero;
+    Vector2 _downPoint = Vector2.zero;
 
     string _modelFilePath;
 
@@ -297,8 +297,7 @@ public class ModelViewer : UIMobileInput, IDragHandler, IPointerUpHandler, IPoin
         int end = Mathf.Min(lastMesh + 10000, bimModel.instances.Length - 1);
         for (int i = lastMesh; i <= end; i++)
         {
-            var mesh = bimModel.instances[i];
-            mesh.enabled = true;
+            bimModel.instances[i].enabled = true;
         }
         lastMesh = end + 1;
         viewerCamera.clearFlags = CameraClearFlags.Color;
@@ -314,14 +313,12 @@ public class ModelViewer : UIMobileInput, IDragHandler, IPointerUpHandler, IPoin
         int begin = Mathf.Max(0, lastMesh - 1001);
         for (int i = begin; i < lastMesh; i++)
         {
-            var mesh = bimModel.instances[i];
-            mesh.enabled = false;
+            bimModel.instances[i].enabled = false;
         }
         int end = Mathf.Min(lastMesh + 10000, bimModel.instances.Length - 1);
         for (int i = lastMesh; i <= end; i++)
         {
-            var mesh = bimModel.instances[i];
-            mesh.enabled = true;
+            bimModel.instances[i].enabled = true;
         }
         lastMesh = end + 1;
         viewerCamera.clearFlags = CameraClearFlags.Nothing;

@@ -160,9 +160,8 @@ public class PageProjects : PageScript
 
     private void loadProjects(List<AppProject> projects, string openProjectWithID = null)
     {
-        foreach (var p in projects)
+        foreach (var prj in projects)
         {
-            var prj = p;
             GameObject projectObj = Instantiate(projectButtonPrefab, content);
             projectObj.transform.Find("Name").GetComponent<Text>().text = prj.Name;
             
