@@ -48,7 +48,7 @@ public static class NativeCamera
         {
             Texture2D tex = new Texture2D(64, 48);
             Color[] white = new Color[64 * 48];
-            Array.Fill(white, new Color(1, 1, 1, 1));
+            Array.Fill(white, Color.white);
             tex.SetPixels(white);
             file = Path.Combine(Application.temporaryCachePath, "camera_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + ".jpg");
             File.WriteAllBytes(file, tex.EncodeToJPG(75));

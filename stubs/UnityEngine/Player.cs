@@ -251,8 +251,7 @@ namespace UnityEngine
                 }
                 case "choose":
                 {
-                    GameObject go = Resolve(First(rest, out string number), true);
-                    Dropdown d = Usable<Dropdown>(go);
+                    Dropdown d = Usable<Dropdown>(Resolve(First(rest, out string number), true));
                     int n = ParseInt(number);
                     if (n < 0 || n >= d.options.Count)
                     {
@@ -530,8 +529,7 @@ namespace UnityEngine
                 throw new ArgumentException(method + " is answered by the store only");
             }
             bool hasArg = arg.Length > 0;
-            IEnumerable<object> targets = new object[] { go }.Concat(go.components);
-            foreach (object target in targets)
+            foreach (object target in new object[] { go }.Concat(go.components))
             {
                 foreach (MethodInfo mi in target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public))
                 {

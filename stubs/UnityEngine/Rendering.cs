@@ -190,7 +190,7 @@ namespace UnityEngine
             {
                 for (int x = 0; x < (int)source.width; x++)
                 {
-                    SetPixel(destX + x, destY + y, new Color(0, 0, 0, 1));
+                    SetPixel(destX + x, destY + y, Color.black);
                 }
             }
         }
@@ -257,14 +257,12 @@ namespace UnityEngine
 
     public class Shader : Object
     {
-        static readonly Dictionary<string, Vector4> globals = new Dictionary<string, Vector4>();
-
         // A shader of that name (for building the scene in code).
         public static Shader Find(string name) => new Shader { name = name };
 
+        // Nothing is rendered, so the shaders' globals are not kept.
         public static void SetGlobalVector(string name, Vector4 value)
         {
-            globals[name] = value;
         }
     }
 
@@ -276,7 +274,7 @@ namespace UnityEngine
         }
 
         public Shader shader { get; set; }
-        public Color color { get; set; } = new Color(1, 1, 1, 1);
+        public Color color { get; set; } = Color.white;
     }
 
     public class Mesh : Object

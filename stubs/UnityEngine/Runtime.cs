@@ -94,7 +94,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.Error.WriteLine(message);
-        public static void LogWarning(object message) => Console.Error.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
         internal static void LogException(Exception e) => Console.Error.WriteLine("Exception: " + e);
     }
@@ -135,14 +134,6 @@ namespace UnityEngine
             lock (sync)
             {
                 values = null;
-            }
-        }
-
-        public static bool HasKey(string key)
-        {
-            lock (sync)
-            {
-                return Values.ContainsKey(key);
             }
         }
 

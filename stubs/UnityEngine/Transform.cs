@@ -216,8 +216,7 @@ namespace UnityEngine
             get => anchoredPosition - new Vector2(sizeDelta.x * pivot.x, sizeDelta.y * pivot.y);
             set
             {
-                Vector2 max = offsetMax;
-                SetOffsets(value, max);
+                SetOffsets(value, offsetMax);
             }
         }
 
@@ -226,8 +225,7 @@ namespace UnityEngine
             get => anchoredPosition + new Vector2(sizeDelta.x * (1 - pivot.x), sizeDelta.y * (1 - pivot.y));
             set
             {
-                Vector2 min = offsetMin;
-                SetOffsets(min, value);
+                SetOffsets(offsetMin, value);
             }
         }
 

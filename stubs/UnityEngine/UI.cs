@@ -46,7 +46,7 @@ namespace UnityEngine.UI
 
     public class Graphic : MonoBehaviour
     {
-        [field: SerializeField] public Color color { get; set; } = new Color(1, 1, 1, 1);
+        [field: SerializeField] public Color color { get; set; } = Color.white;
     }
 
     public class Text : Graphic
