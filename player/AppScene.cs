@@ -1,7 +1,6 @@
 // The app's one scene, "AppScene", built in code: in Unity the scene asset creates these objects and fills the scripts'
 // fields; here every object, field, prefab and joined event that the scripts use is made below.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;

@@ -201,7 +201,7 @@ public partial class BimService
     {
         double result = value / factor;
         double g15 = double.Parse(result.ToString("G15", CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
-        foreach (double candidate in new[] { (double)(float)result, g15, result, Math.BitDecrement(result), Math.BitIncrement(result) })
+        foreach (double candidate in new[] { (float)result, g15, result, Math.BitDecrement(result), Math.BitIncrement(result) })
             if (candidate * factor == value)
                 return candidate;
         return result;

@@ -135,7 +135,6 @@ public partial class BimService
 
     private class Call
     {
-        public string Action;
         public HttpListenerRequest Request;
         public byte[] Body;
         public AppUser User;
@@ -196,7 +195,7 @@ public partial class BimService
                 throw new ServiceException(405, "Method Not Allowed");
             var body = new MemoryStream();
             context.Request.InputStream.CopyTo(body);
-            var call = new Call { Action = name, Request = context.Request, Body = body.ToArray() };
+            var call = new Call { Request = context.Request, Body = body.ToArray() };
             object result;
             lock (sync)
             {
